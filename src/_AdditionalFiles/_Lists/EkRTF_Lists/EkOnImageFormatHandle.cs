@@ -1,0 +1,9 @@
+namespace EkRtfReport
+{
+    /// <summary>
+    /// событие OnImageFormat
+    /// </summary>
+    public delegate void EkOnImageFormat(
+        EkImageFormatArgs e
+        );
+}

@@ -1,0 +1,9 @@
+namespace EkRtfReport
+{
+    /// <summary>
+    /// событие EkOnScanBefore
+    /// </summary>
+    public delegate void EkOnScanBefore(
+        EkScanInfo ScanInfo
+        );
+}

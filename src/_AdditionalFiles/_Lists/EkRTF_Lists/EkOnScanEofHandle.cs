@@ -1,0 +1,9 @@
+namespace EkRtfReport
+{
+    /// <summary>
+    /// событие OnScanEof
+    /// </summary>
+    public delegate void EkOnScanEof(
+        EkScanInfo ScanInfo
+        );
+}

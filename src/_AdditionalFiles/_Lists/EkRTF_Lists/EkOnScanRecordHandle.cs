@@ -1,0 +1,9 @@
+namespace EkRtfReport
+{
+    /// <summary>
+    /// событие OnScanRecord
+    /// </summary>
+    public delegate void EkOnScanRecord(
+        EkScanInfo ScanInfo
+    );
+}

@@ -1,0 +1,7 @@
+namespace EkFunc
+{
+    public delegate void EkUDFOnCalculate(
+        object Sender,
+        EkUDFEventArgs e
+        );
+}
