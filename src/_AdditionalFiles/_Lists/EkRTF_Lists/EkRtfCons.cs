@@ -14,6 +14,15 @@ namespace EkRtfCons
     }   // type EkDataType
     #endregion
 
+    #region EkColorType
+    /// <summary>
+    /// Packed RGB colour value (0x00BBGGRR)
+    /// </summary>
+    public enum EkColorType : int
+    {
+    }   // type EkColorType
+    #endregion
+
     #region EkFloatFormat
     // Possible values for FloatFormat Property of TEkUDFunction
     /// <summary>

@@ -1,0 +1,4 @@
+namespace EkRtfBase {
+  public class EkReportDataItem {} // placeholder
+  public enum EkReportSourceType { rsTable }
+}

@@ -1,0 +1,5 @@
+namespace EkRtfBase {
+  public class EkReportVariable { public EkReportVariable(EkBaseReport o){} } // placeholder
+  public struct EkRowContent {} // placeholder
+  public static class EkRtfBase {} // placeholder
+}

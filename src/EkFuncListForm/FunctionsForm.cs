@@ -1,0 +1,1 @@
+namespace EkFuncListForm { public class FunctionsForm : System.Windows.Forms.Form {} } // placeholder

@@ -1,0 +1,1 @@
+namespace EkRtfStream { public static class EkRtfStream {} } // placeholder
