@@ -3121,6 +3121,7 @@ namespace EkRtfReport
 
         protected internal void CreateString()
         {
+            wr("{\\info" + string.Concat(RTFDocInfo.ToArray()) + "}");
         }
 
         protected internal void OutConst(int i)
