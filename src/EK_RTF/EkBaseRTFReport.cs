@@ -61,6 +61,8 @@ namespace EkRtfBase
         internal bool FInTable;
 
         internal int FGroupEnd;
+        // text (or a command) stands on the line since its last paragraph mark; and before the command just read
+        internal bool FLineText, FCommandAfterText;
         internal int FLastBoundaryPnt = -1;
         internal int FKwdPnt = -1;
         // a scan command moved to the start of its table row, and an endscan moved past the row's end
@@ -441,6 +443,8 @@ namespace EkRtfBase
             int n = PFile.Length, kind;
             int start = Pnt;
             int p = Pnt - 1;
+            if (p == 0)
+                FLineText = false;
             while (p < n)
             {
                 if (p == FMovedScanFrom)
@@ -463,6 +467,7 @@ namespace EkRtfBase
                     string raw = TemplateText(FMovedEndFrom + 2, FMovedEndTo - 2);
                     KwdPnt = FMovedEndFrom + 1;
                     FMovedEndFrom = FMovedEndRowEnd = -1;
+                    FCommandAfterText = true;
                     Pnt = p + 1;
                     return raw;
                 }
@@ -480,6 +485,11 @@ namespace EkRtfBase
                                 p = ge; start = p + 1;
                                 continue;
                             }
+                            if (TemplateText(p, Math.Min(p + 3, n)) == "{\\*")
+                            {
+                                p = GroupEnd(p);
+                                continue;
+                            }
                             UcStack.Push(UnicodeSkipCount);
                             break;
                         }
@@ -490,6 +500,8 @@ namespace EkRtfBase
                     case tkWord:
                         {
                             string w = WordAt(p, e);
+                            if (w == "\\par" || w == "\\cell" || w == "\\row" || w == "\\sect" || w == "\\page")
+                                FLineText = false;
                             if (w == "\\uc")
                                 UnicodeSkipCount = Convert.ToInt32(TemplateText(p + 3, e).Trim());
                             else if (w == "\\trowd")
@@ -500,6 +512,7 @@ namespace EkRtfBase
                                     SaveBlock(start, p);
                                     KwdPnt = FMovedScanFrom + 1;
                                     Pnt = p + 1;
+                                    FCommandAfterText = true;
                                     return scan;
                                 }
                                 SaveBlock(start, e);
@@ -516,11 +529,18 @@ namespace EkRtfBase
                             }
                             break;
                         }
+                    case tkText:
+                    case tkHex:
+                        if (chr(PFile[p]) != ' ')
+                            FLineText = true;
+                        break;
                     case tkDelimiter:
                         {
                             int ce = CommandEnd(p);
                             if (ce < 0)
                                 break;
+                            FCommandAfterText = FLineText;
+                            FLineText = true;
                             SaveBlock(start, p);
                             KwdPnt = p + 1;
                             Pnt = ce + 1;
@@ -583,11 +603,13 @@ namespace EkRtfBase
         }
 
         /// <summary>
-        /// Drops the paragraph mark that ends the line of a scan or condition command, when only
-        /// RTF stands between them; returns that RTF
+        /// Drops the paragraph mark that ends the line of a scan or condition command, when the command
+        /// stands alone on its line; returns the RTF between them
         /// </summary>
         protected internal string KillPar()
         {
+            if (FCommandAfterText)
+                return "";
             int kind, p = Pnt - 1;
             StringBuilder kept = new StringBuilder();
             while (p < PFile.Length)
@@ -601,6 +623,7 @@ namespace EkRtfBase
                     if (w == "\\par")
                     {
                         Pnt = e + 1;
+                        FLineText = false;
                         return kept.ToString();
                     }
                     if (w == "\\cell" || w == "\\row" || w == "\\trowd" || w == "\\sect" || w == "\\page" || w == "\\line" || w == "\\tab")
