@@ -2703,7 +2703,7 @@ namespace EkRtfReport
             }
             if (surl.Length == 0)
                 surl = scaption;
-            wr("{\\field{\\*\\fldinst {\\lang" + LangNum + " HYPERLINK \"" + txt2rtf(scaption) + "\" }}'{\\fldrslt \\lang" + LangNum + " " + txt2rtf(surl) + "}}" + soutrtf);
+            wr("{\\field{\\*\\fldinst {\\lang" + LangNum + " HYPERLINK \"" + txt2rtf(scaption) + "\" }}{\\fldrslt \\lang" + LangNum + " " + txt2rtf(surl) + "}}" + soutrtf);
         }
 
         protected internal string GetImagePrefix(System.Drawing.Image _image, byte ImgType, ref EkFieldFormat fmt)
