@@ -1,0 +1,100 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace EkRtf.Tests
+{
+	// FRTF: an RTF text from a field inserted with its fonts and colours merged into the report's tables
+	public class FrtfTests
+	{
+		const string Memo = "{\\rtf1\\ansi\\ansicpg1252\\deff0\\nouicompat\\deflang1033{\\fonttbl{\\f0\\fnil\\fcharset0 Calibri;}"
+			+ "{\\f1\\froman\\fcharset0 Times New Roman;}}\r\n{\\colortbl ;\\red255\\green0\\blue0;}\r\n"
+			+ "{\\*\\generator Riched20 10.0.19041}\\viewkind4\\uc1 \r\n\\pard\\cf1\\f0\\fs22 First\\par\r\n\\f1 Second\\par\r\n}\r\n";
+
+		static string Run(bool keepPar, string template)
+		{
+			var t = new DataTable("M");
+			t.Columns.Add("Memo", typeof(string));
+			t.Rows.Add(Memo);
+			t.Rows.Add(Memo);
+			var rep = new EkRtfReport.EkRtf(new System.ComponentModel.Container());
+			rep.eoKeepFrtfPar = keepPar;
+			rep.ReportData.Add(t, "M");
+			string inFile = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllText(inFile, template, Encoding.ASCII);
+				rep.InFile = inFile;
+				var ms = new MemoryStream();
+				rep.ExecuteStream(ms);
+				return Encoding.ASCII.GetString(ms.ToArray());
+			}
+			finally { File.Delete(inFile); }
+		}
+
+		// number of a font or colour in the output's table
+		static int FontNumber(string rtf, string font)
+		{
+			return int.Parse(Regex.Match(rtf, @"\{\\f(\d+)[^{}]*" + font + ";}").Groups[1].Value);
+		}
+
+		static int ColorNumber(string rtf, string color)
+		{
+			string tbl = Regex.Match(rtf, @"\{\\colortbl([^}]*)\}").Groups[1].Value;
+			return tbl.Split(';').Select(c => c.Trim()).ToList().IndexOf(color);
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void TextIsInsertedWithItsFontsAndColoursMappedIntoTheReportsTables(bool keepPar)
+		{
+			string rtf = Run(keepPar, "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\froman\\fcharset0 Times New Roman;}}"
+				+ "{\\colortbl;\\red0\\green0\\blue255;}\r\n\\pard \\\\scan(M)\\\\[\\\\FRTF(M:Memo)\\\\]\\\\endscan\\\\\\par}");
+
+			int calibri = FontNumber(rtf, "Calibri");
+			int red = ColorNumber(rtf, "\\red255\\green0\\blue0");
+			Assert.NotEqual(0, calibri);
+			Assert.True(red > 1);
+			Assert.Equal(0, FontNumber(rtf, "Times New Roman"));
+			Assert.Equal(1, Regex.Matches(rtf, "Calibri").Count);
+			Assert.Equal(1, Regex.Matches(rtf, @"\\red255\\green0\\blue0").Count);
+			Assert.Equal(1, ColorNumber(rtf, "\\red0\\green0\\blue255"));
+			// the text's header stays out of the body
+			Assert.DoesNotContain("Riched20", rtf);
+			Assert.Equal(3, Regex.Matches(rtf, @"\\rtf1|\\fonttbl|\\colortbl|\\ansicpg").Count);
+			// in each row: the text's last paragraph mark only with eoKeepFrtfPar
+			string body = "[{\\uc1 \\pard\\cf" + red + "\\f" + calibri + "\\fs22 First\\par\\f0 Second" + (keepPar ? "\\par}]" : "}]");
+			Assert.Equal(2, Regex.Matches(rtf.Replace("\r\n", ""), Regex.Escape(body)).Count);
+		}
+
+		[Fact]
+		public void TextInATableRowKeepsToTheReportsCell()
+		{
+			const string table = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fswiss Arial;}}\\uc1 ";
+			string memo = table + "\\trowd\\trgaph108\\cellx2000\\clcbpat1\\cellx4000\\pard\\intbl A\\cell B\\cell\\row\\pard C\\par}";
+			var t = new DataTable("M");
+			t.Columns.Add("Memo", typeof(string));
+			t.Rows.Add(memo);
+			var rep = new EkRtfReport.EkRtf(new System.ComponentModel.Container());
+			rep.eoKeepFrtfPar = true;
+			rep.ReportData.Add(t, "M");
+			string inFile = Path.GetTempFileName();
+			try
+			{
+				File.WriteAllText(inFile, table + "\\trowd\\cellx5000\\pard\\intbl <\\\\FRTF(M:Memo)\\\\>\\cell\\row\\pard\\par}", Encoding.ASCII);
+				rep.InFile = inFile;
+				var ms = new MemoryStream();
+				rep.ExecuteStream(ms);
+				string rtf = Encoding.ASCII.GetString(ms.ToArray());
+				// the text's row becomes lines of the report's cell; its paragraphs stay in the cell
+				Assert.Contains("<{\\uc1 \\pard\\intbl\\intbl AB\\line\\pard\\intbl C\\par}>\\cell\\row", rtf.Replace("\r", "").Replace("\n", ""));
+			}
+			finally { File.Delete(inFile); }
+		}
+	}
+}
