@@ -79,10 +79,6 @@ namespace EkRtfBase
         internal int FCmRecordEnd;
         internal ArrayList FCmStrings;
 
-        // run-time trace
-        internal StringBuilder FRTInfo;
-        internal string FRTInfoFile;
-
         protected internal bool Disposed_;
 
         internal readonly EkFormats FEkFormats = new EkFormats();
@@ -99,7 +95,6 @@ namespace EkRtfBase
             FDecimalRTerminator = '=';
             FInFile = "";
             FOutFile = "";
-            FRTInfoFile = "";
         }
 
         public EkBaseReport(IContainer Container) : this()
@@ -207,15 +202,6 @@ namespace EkRtfBase
         public bool eoNumericFormatClearZero { get { return FeoNumericFormatClearZero; } set { FeoNumericFormatClearZero = value; } }
         public bool eoProcessLists { get { return FeoProcessLists; } set { FeoProcessLists = value; } }
         public bool eoUniqueLists { get { return FeoUniqueLists; } set { FeoUniqueLists = value; } }
-
-        /// <summary>
-        /// File the run-time trace is written to; empty for none
-        /// </summary>
-        public string RTInfoFile
-        {
-            get { return FRTInfoFile; }
-            set { FRTInfoFile = value; }
-        }
 
         [Browsable(false)]
         public bool IsExecute
@@ -595,28 +581,19 @@ namespace EkRtfBase
 
         #region Run-time trace
         /// <summary>
-        /// Adds a line to the run-time trace (kept only when RTInfoFile is set)
+        /// Writes a line of the run-time trace to the trace listeners
         /// </summary>
         protected internal void PrintRTI(string s)
         {
-            if (FRTInfoFile.Length == 0)
-                return;
-            if (FRTInfo == null)
-                FRTInfo = new StringBuilder();
-            FRTInfo.Append(s);
-            if (!s.EndsWith("\n"))
-                FRTInfo.Append("\r\n");
+            System.Diagnostics.Trace.Write(s);
         }
 
         /// <summary>
-        /// Ends the run-time trace and writes it to RTInfoFile
+        /// Ends the run-time trace of a report
         /// </summary>
         protected internal void StopRTInfo()
         {
-            if (FRTInfo == null)
-                return;
-            File.WriteAllText(FRTInfoFile, FRTInfo.ToString());
-            FRTInfo = null;
+            System.Diagnostics.Trace.Flush();
         }
         #endregion
     }

@@ -32,8 +32,8 @@ namespace EkRtf.Tests
             EkRtfReport.EkRtf r = WithData();
             bool finished = false;
             r.OnFinished += (s, e) => finished = true;
-            string rtf = Run(r, Head + @"\\Title\\ \\P:Name\\ \\Sum\\ \\Paid\\ \\""const""\\ \\P.Name\\\par}");
-            Assert.Equal("Report Ann 12.5 yes const \\P.Name\\\n", Text(rtf));
+            string rtf = Run(r, Head + @"\\Title\\ \\P:Name\\ \\Sum\\ \\Paid\\ \\FDTM(Day, ""yyyy-MM-dd"")\\ \\""const""\\ \\P.Name\\\par}");
+            Assert.Equal("Report Ann 12.5 yes 2026-12-10 const \\P.Name\\\n", Text(rtf));
             Assert.Contains(@"{\fonttbl{\f0\froman Times;}{\f1\fswiss Arial;}}", rtf);
             Assert.Contains(@"{\colortbl;\red255\green0\blue0;}", rtf);
             Assert.Contains(@"{\info{\title Tpl}}", rtf);

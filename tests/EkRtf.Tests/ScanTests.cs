@@ -43,6 +43,15 @@ After\par}";
         }
 
         [Fact]
+        public void AggregatesCountAndSumAndNoResetKeepsTheTotal()
+        {
+            EkRtfReport.EkRtf r = New();
+            r.ReportData.Add(Rows("T", "Ann", 1, "Bob", 0, "", 3), "T");
+            string tpl = Head + @"\\scan(T), SUM(T:Qty, t), CTN(T:Qty, c), CTS(T:Name, s), VAR(v)\\\\endscan\\\\scan(T), SUM(T:Qty, t, NORESET)\\\\endscan\\\\t\\ \\c\\ \\s\\ [\\v\\]\par}";
+            Assert.Equal("8 2 2 []\n", Text(Run(r, tpl)));
+        }
+
+        [Fact]
         public void NestedScanOverDetailRowsOfEachMaster()
         {
             EkRtfReport.EkRtf r = New();
