@@ -284,31 +284,24 @@ namespace EkRtfBase
                 Args = new ArrayList();
             if (s == null || s.Trim().Length == 0)
                 return;
-            int depth = 0;
             int start = 0;
-            char q = '\0';
             for (int i = 0; i < s.Length; i++)
             {
                 char c = s[i];
-                if (q != '\0')
-                {
-                    if (c == q)
-                        q = '\0';
-                }
-                else if (c == '"' || c == '\'')
-                    q = c;
+                int e = 0;
+                if (c == '"' || c == '\'')
+                    e = s.IndexOf(c, i + 1);
                 else if (c == '(')
-                    depth++;
-                else if (c == ')')
-                {
-                    if (depth > 0)
-                        depth--;
-                }
-                else if (c == ',' && depth == 0)
+                    e = MatchBracket(s, i);
+                else if (c == ',')
                 {
                     Args.Add(s.Substring(start, i - start).Trim());
                     start = i + 1;
                 }
+                if (e < 0)
+                    break;
+                if (e > 0)
+                    i = e;
             }
             Args.Add(s.Substring(start).Trim());
         }
