@@ -21,7 +21,6 @@ namespace EkRtfBase
         private const int rcStyleSheet = -19;
         private const int rcColorTable = -18;
         private const int rcFontTable = -17;
-        private const int rcRawdata = -16;
         private const int rcBalancedBlock = -10;
         private const int rcTableEnd = -7;
         private const int rcTableBegin = -6;

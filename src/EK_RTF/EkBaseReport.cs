@@ -19,25 +19,16 @@ namespace EkRtfBase
     {
         // Compiled template record identifiers (the same values EkRtf reads)
         private const int rcEnd = -10000;
-        private const int rcListOverrideTable = -29;
-        private const int rcListTable = -28;
         private const int rcbIfBegin = -23;
         private const int rcbIfEnd = -24;
         private const int rcbScanSkip = -22;
         private const int rcbScanWhileBegin = -21;
-        private const int rcDocInfo = -20;
-        private const int rcStyleSheet = -19;
-        private const int rcColorTable = -18;
-        private const int rcFontTable = -17;
         private const int rcRawdata = -16;
         private const int rcExecUDF = -15;
         private const int rcExpandEnd = -14;
         private const int rcExpand = -13;
         private const int rcbScanFooter = -12;
         private const int rcbScanEntry = -11;
-        private const int rcBalancedBlock = -10;
-        private const int rcTableEnd = -7;
-        private const int rcTableBegin = -6;
         private const int rcBlockBal = -5;
         private const int rcbScanEnd = -4;
         private const int rcbScanBegin = -3;
