@@ -1,8 +1,6 @@
 using System;
 using System.Data;
-using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -15,25 +13,16 @@ namespace EkRtf.Tests
 			+ "{\\f1\\froman\\fcharset0 Times New Roman;}}\r\n{\\colortbl ;\\red255\\green0\\blue0;}\r\n"
 			+ "{\\*\\generator Riched20 10.0.19041}\\viewkind4\\uc1 \r\n\\pard\\cf1\\f0\\fs22 First\\par\r\n\\f1 Second\\par\r\n}\r\n";
 
-		static string Run(bool keepPar, string template)
+		static EkRtfReport.EkRtf WithMemos(bool keepPar, params string[] memos)
 		{
 			var t = new DataTable("M");
 			t.Columns.Add("Memo", typeof(string));
-			t.Rows.Add(Memo);
-			t.Rows.Add(Memo);
-			var rep = new EkRtfReport.EkRtf(new System.ComponentModel.Container());
+			foreach (string m in memos)
+				t.Rows.Add(m);
+			var rep = TestReport.New();
 			rep.eoKeepFrtfPar = keepPar;
 			rep.ReportData.Add(t, "M");
-			string inFile = Path.GetTempFileName();
-			try
-			{
-				File.WriteAllText(inFile, template, Encoding.ASCII);
-				rep.InFile = inFile;
-				var ms = new MemoryStream();
-				rep.ExecuteStream(ms);
-				return Encoding.ASCII.GetString(ms.ToArray());
-			}
-			finally { File.Delete(inFile); }
+			return rep;
 		}
 
 		// number of a font or colour in the output's table
@@ -53,7 +42,7 @@ namespace EkRtf.Tests
 		[InlineData(false)]
 		public void TextIsInsertedWithItsFontsAndColoursMappedIntoTheReportsTables(bool keepPar)
 		{
-			string rtf = Run(keepPar, "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\froman\\fcharset0 Times New Roman;}}"
+			string rtf = TestReport.Run(WithMemos(keepPar, Memo, Memo), "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\froman\\fcharset0 Times New Roman;}}"
 				+ "{\\colortbl;\\red0\\green0\\blue255;}\r\n\\pard \\\\scan(M)\\\\[\\\\FRTF(M:Memo)\\\\]\\\\endscan\\\\\\par}");
 
 			int calibri = FontNumber(rtf, "Calibri");
@@ -77,24 +66,9 @@ namespace EkRtf.Tests
 		{
 			const string table = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fswiss Arial;}}\\uc1 ";
 			string memo = table + "\\trowd\\trgaph108\\cellx2000\\clcbpat1\\cellx4000\\pard\\intbl A\\cell B\\cell\\row\\pard C\\par}";
-			var t = new DataTable("M");
-			t.Columns.Add("Memo", typeof(string));
-			t.Rows.Add(memo);
-			var rep = new EkRtfReport.EkRtf(new System.ComponentModel.Container());
-			rep.eoKeepFrtfPar = true;
-			rep.ReportData.Add(t, "M");
-			string inFile = Path.GetTempFileName();
-			try
-			{
-				File.WriteAllText(inFile, table + "\\trowd\\cellx5000\\pard\\intbl <\\\\FRTF(M:Memo)\\\\>\\cell\\row\\pard\\par}", Encoding.ASCII);
-				rep.InFile = inFile;
-				var ms = new MemoryStream();
-				rep.ExecuteStream(ms);
-				string rtf = Encoding.ASCII.GetString(ms.ToArray());
-				// the text's row becomes lines of the report's cell; its paragraphs stay in the cell
-				Assert.Contains("<{\\uc1 \\pard\\intbl\\intbl AB\\line\\pard\\intbl C\\par}>\\cell\\row", rtf.Replace("\r", "").Replace("\n", ""));
-			}
-			finally { File.Delete(inFile); }
+			string rtf = TestReport.Run(WithMemos(true, memo), table + "\\trowd\\cellx5000\\pard\\intbl <\\\\FRTF(M:Memo)\\\\>\\cell\\row\\pard\\par}");
+			// the text's row becomes lines of the report's cell; its paragraphs stay in the cell
+			Assert.Contains("<{\\uc1 \\pard\\intbl\\intbl AB\\line\\pard\\intbl C\\par}>\\cell\\row", rtf.Replace("\r", "").Replace("\n", ""));
 		}
 	}
 }
