@@ -44,7 +44,7 @@ namespace EkRtfBase
         internal Encoding FWriteEncoding = Encoding.GetEncoding(28591);
         internal EkOutTabRec[] FOutTab;
         internal long FOutTabPos;
-        internal int FLang;
+        internal int FLang = 1033;
         internal int FRTFStyleMode;
         internal Stack<int> FUcStack = new Stack<int>();
         internal int FUnicodeSkipCount = 1;
@@ -68,14 +68,8 @@ namespace EkRtfBase
         internal int FMovedScanFrom = -1, FMovedScanTo = -1;
         internal int FMovedEndFrom = -1, FMovedEndTo = -1, FMovedEndRowEnd = -1;
 
-        public EkBaseRTFReport() : base()
-        {
-            FLang = 1033;
-        }
-
         public EkBaseRTFReport(IContainer Container) : base(Container)
         {
-            FLang = 1033;
         }
 
         #region Properties
