@@ -209,16 +209,17 @@ void *CloseEnhMetaFile(void *hdc)
     put32(rec, EMR_STRETCHDIBITS);
     put32(rec + 4, recsize);
     put_rect(rec + 8, 0, 0, dc->w - 1, dc->h - 1);
-    put32(rec + 32, (uint32_t)dc->w);                           /* cxSrc */
-    put32(rec + 36, (uint32_t)dc->h);                           /* cySrc */
-    put32(rec + 40, 80);                                        /* offBmiSrc */
-    put32(rec + 44, 40);                                        /* cbBmiSrc */
-    put32(rec + 48, 120);                                       /* offBitsSrc */
-    put32(rec + 52, bits);                                      /* cbBitsSrc */
-    put32(rec + 56, 0);                                         /* DIB_RGB_COLORS */
-    put32(rec + 60, SRCCOPY);
-    put32(rec + 64, (uint32_t)dc->w);                           /* cxDest */
-    put32(rec + 68, (uint32_t)dc->h);                           /* cyDest */
+    /* xDest, yDest, xSrc, ySrc at 24..39 stay 0 */
+    put32(rec + 40, (uint32_t)dc->w);                           /* cxSrc */
+    put32(rec + 44, (uint32_t)dc->h);                           /* cySrc */
+    put32(rec + 48, 80);                                        /* offBmiSrc */
+    put32(rec + 52, 40);                                        /* cbBmiSrc */
+    put32(rec + 56, 120);                                       /* offBitsSrc */
+    put32(rec + 60, bits);                                      /* cbBitsSrc */
+    put32(rec + 64, 0);                                         /* DIB_RGB_COLORS */
+    put32(rec + 68, SRCCOPY);
+    put32(rec + 72, (uint32_t)dc->w);                           /* cxDest */
+    put32(rec + 76, (uint32_t)dc->h);                           /* cyDest */
     /* BITMAPINFOHEADER: 24 bits, bottom-up */
     put32(rec + 80, 40);
     put32(rec + 84, (uint32_t)dc->w);
@@ -304,11 +305,11 @@ uint32_t GdipEmfToWmfBits(void *hemf, uint32_t cbData16, uint8_t *pData16, int32
         }
     if (!rec)
         return 0;
-    bmi = rec + get32(rec + 40);
-    cbBmi = get32(rec + 44);
-    cbBits = get32(rec + 52);
-    w = (int32_t)get32(rec + 64);
-    h = (int32_t)get32(rec + 68);
+    bmi = rec + get32(rec + 48);
+    cbBmi = get32(rec + 52);
+    cbBits = get32(rec + 60);
+    w = (int32_t)get32(rec + 72);
+    h = (int32_t)get32(rec + 76);
     dpi = (int32_t)lround(get32(bmi + 24) * 0.0254);           /* biXPelsPerMeter */
 
     placeable = (eFlags & EmfToWmfBitsFlagsIncludePlaceable) ? 22 : 0;
@@ -359,7 +360,7 @@ uint32_t GdipEmfToWmfBits(void *hemf, uint32_t cbData16, uint8_t *pData16, int32
     for (i = 0; i < 8; i++)
         put16(p + 12 + i * 2, (uint16_t)prm[i]);
     memcpy(p + 28, bmi, cbBmi);
-    memcpy(p + 28 + cbBmi, rec + get32(rec + 48), cbBits);
+    memcpy(p + 28 + cbBmi, rec + get32(rec + 56), cbBits);
     p += stretchsize;
     put32(p, 3);                                               /* META_EOF */
     return total;

@@ -91,10 +91,10 @@ namespace EkRtf.Tests
 			Assert.Equal(m.Groups[3].Value, (BitConverter.ToInt32(b, 36) + 1).ToString());
 			int r = BitConverter.ToInt32(b, 4);
 			Assert.Equal(81, BitConverter.ToInt32(b, r));                      // EMR_STRETCHDIBITS
-			Assert.Equal(W, BitConverter.ToInt32(b, r + 64));
-			Assert.Equal(H, BitConverter.ToInt32(b, r + 68));
-			Assert.Equal(Dot, Pixel(b, r + BitConverter.ToInt32(b, r + 40), 3, 1));
-			Assert.Equal(Back, Pixel(b, r + BitConverter.ToInt32(b, r + 40), 0, 0));
+			Assert.Equal(W, BitConverter.ToInt32(b, r + 72));                  // cxDest, cyDest
+			Assert.Equal(H, BitConverter.ToInt32(b, r + 76));
+			Assert.Equal(Dot, Pixel(b, r + BitConverter.ToInt32(b, r + 48), 3, 1)); // offBmiSrc
+			Assert.Equal(Back, Pixel(b, r + BitConverter.ToInt32(b, r + 48), 0, 0));
 			r += BitConverter.ToInt32(b, r + 4);
 			Assert.Equal(14, BitConverter.ToInt32(b, r));                      // EMR_EOF
 			Assert.Equal(b.Length, r + 20);
@@ -141,7 +141,7 @@ namespace EkRtf.Tests
 		}
 
 		[Fact]
-		public void OnImageFormatHalvingTheScaleHalvesTheGoal()
+		public void OnImageFormatScalesTheGoal()
 		{
 			int index = -1;
 			Match plain = Pictures(Run(@"\\FIMG(T:Pic, 3)\\", false))[0];
@@ -151,6 +151,9 @@ namespace EkRtf.Tests
 			Assert.Equal(int.Parse(plain.Groups[5].Value) / 2, int.Parse(m.Groups[5].Value));
 			Assert.Equal(plain.Groups[2].Value, m.Groups[2].Value);                 // the picture itself is unchanged
 			CheckEmf(m);
+			m = Pictures(Run(@"\\FIMG(T:Pic, 2)\\", true, e => e.ImageFormat.SizeXmm = 10))[0];
+			Assert.Equal("567", m.Groups[4].Value);                                // 10 mm wide, in proportion
+			Assert.Equal("378", m.Groups[5].Value);
 		}
 
 		[Fact]

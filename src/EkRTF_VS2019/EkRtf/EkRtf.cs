@@ -2731,7 +2731,7 @@ namespace EkRtfReport
             PSize = _image.Width * 1440 / horz;
             PSize2 = _image.Height * 1440 / vert;
             EkImageFormat imgfmt;
-            imgfmt = new EkImageFormat((ushort)_image.Width, (ushort)_image.Height, PSizeTwipX, PSizeTwipY);
+            imgfmt = new EkImageFormat((ushort)_image.Width, (ushort)_image.Height, PSizeTwipX / 100, PSizeTwipY / 100);
             if (FOnImageFormat != null)
             {
                 EkImageFormatArgs imgfmtargs;
@@ -2743,10 +2743,10 @@ namespace EkRtfReport
             }
             if (imgfmt.Border.ColorIndex > ColorCount - 1)
                 imgfmt.SetBorderType(imgfmt.Border.BrType, imgfmt.Border.Width, 0);
-            if (imgfmt.SizeXmm != PSizeTwipX && imgfmt.SizeXmm > 0)
-                PSize = (PSize * imgfmt.SizeXmm) / PSizeTwipX;
-            if (imgfmt.SizeYmm != PSizeTwipY && imgfmt.SizeYmm > 0)
-                PSize2 = (PSize2 * imgfmt.SizeYmm) / PSizeTwipY;
+            if (imgfmt.SizeXmm != PSizeTwipX / 100 && imgfmt.SizeXmm > 0)
+                PSize = (PSize * imgfmt.SizeXmm) / (PSizeTwipX / 100);
+            if (imgfmt.SizeYmm != PSizeTwipY / 100 && imgfmt.SizeYmm > 0)
+                PSize2 = (PSize2 * imgfmt.SizeYmm) / (PSizeTwipY / 100);
             if (ImgType == gmWmf)
                 tmpS = "\\pict\\wmetafile8";
             else
