@@ -262,17 +262,30 @@ namespace EkRtfBase
             wr("{\\stylesheet" + string.Concat(FRTFStyle.ToArray()) + "}");
         }
 
+        /// <summary>
+        /// The entries of a list table, kept without their braces as EkStream keeps them, each as a group
+        /// </summary>
+        protected internal static string Groups(List<string> l, List<string> lnew)
+        {
+            string s = "";
+            foreach (string e in l)
+                s += "{" + e + "}";
+            foreach (string e in lnew)
+                s += "{" + e + "}";
+            return s;
+        }
+
         protected internal void OutListTable()
         {
             string s = "{\\*\\listtable";
             if (FRTFListTable.PictList.Count + FRTFListTable.PictListNew.Count > 0)
-                s += "{\\*\\listpicture" + string.Concat(FRTFListTable.PictList) + string.Concat(FRTFListTable.PictListNew) + "}";
-            wr(s + string.Concat(FRTFListTable.List) + string.Concat(FRTFListTable.ListNew) + "}");
+                s += "{\\*\\listpicture" + Groups(FRTFListTable.PictList, FRTFListTable.PictListNew) + "}";
+            wr(s + Groups(FRTFListTable.List, FRTFListTable.ListNew) + "}");
         }
 
         protected internal void OutListOverrideTable()
         {
-            wr("{\\*\\listoverridetable" + string.Concat(FRTFListTable.ListOverride) + string.Concat(FRTFListTable.ListOverrideNew) + "}");
+            wr("{\\*\\listoverridetable" + Groups(FRTFListTable.ListOverride, FRTFListTable.ListOverrideNew) + "}");
         }
         #endregion
 
@@ -735,11 +748,14 @@ namespace EkRtfBase
 
         protected internal void CmReadListTable()
         {
-            foreach (string s in CmReadGroupEntries())
+            foreach (string e in CmReadGroupEntries())
             {
-                if (s.StartsWith("{\\*\\listpicture"))
+                // an entry as EkStream gives it: no line breaks, without its group's braces
+                string s = Regex.Replace(e, @"^\{|\}$|[\r\n]", "");
+                if (s.StartsWith("\\*\\listpicture"))
                 {
-                    RTFListTable.FListPicture = s;
+                    foreach (Match m in Regex.Matches(s, @"\{(\\\*\\shppict(?>[^{}]+|\{(?<d>)|\}(?<-d>))*(?(d)(?!)))\}"))
+                        RTFListTable.PictList.Add(m.Groups[1].Value);
                     continue;
                 }
                 string id = Regex.Match(s, @"\\listid(-?\d+)").Groups[1].Value;
@@ -752,8 +768,9 @@ namespace EkRtfBase
 
         protected internal void CmReadListOverrideTable()
         {
-            foreach (string s in CmReadGroupEntries())
+            foreach (string e in CmReadGroupEntries())
             {
+                string s = Regex.Replace(e, @"^\{|\}$|[\r\n]", "");
                 string id = Regex.Match(s, @"\\listid(-?\d+)").Groups[1].Value;
                 string ls = Regex.Match(s, @"\\ls(-?\d+)").Groups[1].Value;
                 RTFListTable.AddListOverrideString(false, s, id, ls, Regex.Replace(s, @"\\(listid|ls)-?\d+ ?", ""));

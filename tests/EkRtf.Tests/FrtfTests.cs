@@ -70,5 +70,30 @@ namespace EkRtf.Tests
 			// the text's row becomes lines of the report's cell; its paragraphs stay in the cell
 			Assert.Contains("<{\\uc1 \\pard\\intbl\\intbl AB\\line\\pard\\intbl C\\par}>\\cell\\row", rtf.Replace("\r", "").Replace("\n", ""));
 		}
+
+		const string ListHead = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fswiss Arial;}{\\f1\\fnil\\fcharset2 Symbol;}}\r\n";
+		const string Lists = "{\\*\\listtable{\\list\\listtemplateid1\\listhybrid{\\listlevel\\levelnfc23\\levelstartat1{\\leveltext\\'01\\'b7;}"
+			+ "{\\levelnumbers;}\\f1\\fi-360\\li720 }{\\listname ;}\\listid100}}\r\n{\\*\\listoverridetable{\\listoverride\\listid100\\listoverridecount0\\ls1}}\r\n";
+
+		// eoProcessLists: the text's list is found in the template's list table, or, with eoUniqueLists, added as one of its own
+		[Theory]
+		[InlineData(true, false, 1)]
+		[InlineData(true, true, 2)]
+		[InlineData(false, false, 1)]
+		public void ListsOfTheTextAreMergedIntoTheReportsListTable(bool templateHasList, bool unique, int ls)
+		{
+			var rep = TestReport.New();
+			rep.eoProcessLists = true;
+			rep.eoUniqueLists = unique;
+			rep.CreateVar("memo", ListHead + Lists + "\\pard\\ls1 alpha\\par\r\n\\pard\\ls1 beta\\par\r\n}");
+			string rtf = TestReport.Run(rep, ListHead + (templateHasList ? Lists + "\\pard\\ls1 gamma\\par\r\n" : "") + "\\pard \\\\FRTF(memo)\\\\\\par}");
+			// each list and override a group of its own in the report's tables
+			Assert.Equal(ls, Regex.Matches(rtf, @"\{\\list\\listtemplateid\d+\\listhybrid\{").Count);
+			Assert.Equal(ls, Regex.Matches(rtf, @"\\list\\listtemplateid").Count);
+			Assert.Equal(ls, Regex.Matches(rtf, @"\{\\listoverride\\listid\d+\\listoverridecount0\\ls\d+\}").Count);
+			Assert.Equal(ls, Regex.Matches(rtf, @"\\listoverride\\").Count);
+			Assert.Contains("\\ls" + ls + " alpha\\par", rtf);
+			Assert.Contains("\\ls" + ls + " beta", rtf);
+		}
 	}
 }
