@@ -86,7 +86,7 @@ namespace EkFunc
 			if (String.Compare(FName, Value) == 0)
 				return;
 			
-			if (FOwnerCollection != null)
+			if (FOwnerCollection != null && String.Compare(FName, Value, true) != 0)
 				FOwnerCollection.CheckExceptionExistingName(Value);
 			
 			if (String.Compare(Value, "") > 0 && ! CheckName(Value))

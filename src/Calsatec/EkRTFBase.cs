@@ -155,14 +155,14 @@ namespace EkRtfBase {
 		public void FitScaleToX(ushort x) {
 			if (x < 1) x = 1;
 			double f = (double) x / FSizeX;
-			ushort s = (ushort) Math.Round(100.0 * f);
+			ushort s = (ushort) Math.Round(FScaleX * f);
 			SetScaleX(s);
 		}
 
 		public void FitScaleToY(ushort y) {
 			if (y < 1) y = 1;
 			double f = (double) y / FSizeY;
-			ushort s = (ushort) Math.Round(100.0 * f);
+			ushort s = (ushort) Math.Round(FScaleY * f);
 			SetScaleY(s);
 		}
 

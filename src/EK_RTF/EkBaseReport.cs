@@ -231,6 +231,7 @@ namespace EkRtfBase
         protected internal EkReportVariable NewVar(string Name)
         {
             EkReportVariable v = new EkReportVariable(this);
+            Name = Name.Trim();
             v.Name = Name;
             v.Local = false;
             FVarList[Name] = v;

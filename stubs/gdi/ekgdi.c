@@ -1,7 +1,8 @@
 /*
  * ekgdi.c - stands in for the Windows metafile calls that EkRtf.cs
  * (src/EkRTF_VS2019/EkRtf/EkRtf.cs) P/Invokes to write pictures (FIMG):
- *   gdi32.dll   CreateEnhMetaFile, CloseEnhMetaFile, GetEnhMetaFileBits
+ *   gdi32.dll   CreateEnhMetaFile, CloseEnhMetaFile, GetEnhMetaFileBits,
+ *               DeleteEnhMetaFile
  *   gdiplus.dll GdipEmfToWmfBits
  * Mono maps gdi32.dll and gdiplus.dll to libgdiplus.so.0, which has none of
  * them; EkRtf_ClassLibrary.dll.config maps both names to this library for
@@ -16,6 +17,7 @@
  *   CloseEnhMetaFile   turns the pixels into an EMF: EMR_HEADER, one
  *                      EMR_STRETCHDIBITS with a 24-bit DIB, EMR_EOF;
  *   GetEnhMetaFileBits gives the EMF's size or copies its bytes;
+ *   DeleteEnhMetaFile  frees the EMF;
  *   GdipEmfToWmfBits   gives the matching WMF: the placeable header when
  *                      the flags ask for it, the META header, the mapping
  *                      mode and window, one META_STRETCHDIB, META_EOF.
@@ -264,6 +266,13 @@ uint32_t GetEnhMetaFileBits(void *hemf, uint32_t nSize, uint8_t *lpData)
         nSize = emf->size;
     memcpy(lpData, emf->bytes, nSize);
     return nSize;
+}
+
+/* gdi32 DeleteEnhMetaFile(hemf) */
+int DeleteEnhMetaFile(void *hemf)
+{
+    free(hemf);
+    return hemf != NULL;
 }
 
 #define META_SETMAPMODE 0x0103

@@ -125,6 +125,11 @@ namespace EkRtf.Tests
             string rtf = Run(r, Head + @"\\FLNK(u)\\\par}");
             Assert.Contains(@"{\field{\*\fldinst {\lang", rtf);
             Assert.Contains(@" HYPERLINK ""http://x.org"" }}", rtf);
+            r = Report();
+            r.CreateVar("u", "Site|http://y.org");
+            rtf = Run(r, Head + @"\\FLNK(u)\\\par}");
+            Assert.Contains(@" HYPERLINK ""http://y.org"" }}", rtf);
+            Assert.Matches(@"\{\\fldrslt \\lang\d+ Site\}\}", rtf);
         }
 
         [Fact]

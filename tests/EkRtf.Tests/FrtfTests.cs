@@ -95,5 +95,16 @@ namespace EkRtf.Tests
 			Assert.Contains("\\ls" + ls + " alpha\\par", rtf);
 			Assert.Contains("\\ls" + ls + " beta", rtf);
 		}
+
+		// a cut-off text whose font table or picture group has no end ends the insert, and the report goes on
+		[Theory]
+		[InlineData("{\\rtf1\\ansi A{\\fonttbl{\\f0 Arial;}")]
+		[InlineData("{\\rtf1\\ansi A{\\pict\\pngblip 89")]
+		public void TextWithAnUnendedGroupIsInsertedUpToIt(string memo)
+		{
+			var run = System.Threading.Tasks.Task.Run(() => TestReport.Run(WithMemos(true, memo), TestReport.Head + "<\\\\FRTF(M:Memo)\\\\>\\par}"));
+			Assert.True(run.Wait(20000));
+			Assert.Equal("<A>\n", TestReport.Text(run.Result));
+		}
 	}
 }

@@ -154,6 +154,11 @@ namespace EkRtf.Tests
 			m = Pictures(Run(@"\\FIMG(T:Pic, 2)\\", true, e => e.ImageFormat.SizeXmm = 10))[0];
 			Assert.Equal("567", m.Groups[4].Value);                                // 10 mm wide, in proportion
 			Assert.Equal("378", m.Groups[5].Value);
+			// FitScaleToX / FitScaleToY after a scale change give the size asked for
+			m = Pictures(Run(@"\\FIMG(T:Pic)\\", false, e => { e.ImageFormat.ScaleX = 50; e.ImageFormat.FitScaleToX(W); }))[0];
+			Assert.Equal(plain.Groups[4].Value, m.Groups[4].Value);
+			m = Pictures(Run(@"\\FIMG(T:Pic)\\", false, e => { e.ImageFormat.ScaleY = 50; e.ImageFormat.FitScaleToY(H); }))[0];
+			Assert.Equal(plain.Groups[5].Value, m.Groups[5].Value);
 		}
 
 		[Fact]

@@ -112,6 +112,19 @@ After\par}";
             Assert.Equal(expected + "\n", Text(Run(r, Head + @"\\if(n = 1)\\one\\elsif(n = 2)\\two\\else\\other\\endif\\\par}")));
         }
 
+        // a skipped block closes the groups it closed, past the nested blocks inside it
+        [Theory]
+        [InlineData(@"\\if(1 = 2)\\B\\if(1 = 1)\\C\\endif\\D}E\\endif\\")]
+        [InlineData(@"\\scan(E), noeof\\B\\scan(T)\\C\\endscan\\D}E\\endscan\\")]
+        public void SkippedBlockWithANestedBlockKeepsTheGroupsBalanced(string block)
+        {
+            EkRtfReport.EkRtf r = WithRows();
+            r.ReportData.Add(Rows("E"), "E");
+            string rtf = Run(r, Head + @"{\b A" + block + @"F\par}");
+            Assert.Equal("AF\n", Text(rtf));
+            Assert.Equal(rtf.Split('{').Length, rtf.Split('}').Length);
+        }
+
         [Fact]
         public void IfInsideScanIsTestedForEachRow()
         {

@@ -93,6 +93,8 @@ namespace EkRtfReport
         internal static extern uint GetEnhMetaFileBits(IntPtr Handle, uint Size, IntPtr p3);
         [DllImport("gdi32.dll", EntryPoint = "CloseEnhMetaFile", CharSet = CharSet.Ansi, SetLastError = true)]
         internal static extern IntPtr CloseEnhMetaFile(IntPtr hdc);
+        [DllImport("gdi32.dll", EntryPoint = "DeleteEnhMetaFile", CharSet = CharSet.Ansi, SetLastError = true)]
+        internal static extern bool DeleteEnhMetaFile(IntPtr hemf);
         [DllImport("gdi32.dll", EntryPoint = "CreateEnhMetaFile")]
         internal static unsafe extern IntPtr CreateEnhMetaFile(IntPtr hdcRef, string lpFileName, void* p, string lpDescription);
 
@@ -2703,7 +2705,7 @@ namespace EkRtfReport
             }
             if (surl.Length == 0)
                 surl = scaption;
-            wr("{\\field{\\*\\fldinst {\\lang" + LangNum + " HYPERLINK \"" + txt2rtf(scaption) + "\" }}{\\fldrslt \\lang" + LangNum + " " + txt2rtf(surl) + "}}" + soutrtf);
+            wr("{\\field{\\*\\fldinst {\\lang" + LangNum + " HYPERLINK \"" + txt2rtf(surl) + "\" }}{\\fldrslt \\lang" + LangNum + " " + txt2rtf(scaption) + "}}" + soutrtf);
         }
 
         protected internal string GetImagePrefix(System.Drawing.Image _image, byte ImgType, ref EkFieldFormat fmt)
@@ -2711,13 +2713,13 @@ namespace EkRtfReport
             string tmpS;
             tmpS = "";
             System.Drawing.Graphics gr;
+            System.Drawing.Bitmap newBmp = null;
             try
             {
                 gr = System.Drawing.Graphics.FromImage(_image);
             }
             catch
             {
-                System.Drawing.Bitmap newBmp;
                 newBmp = new System.Drawing.Bitmap(_image.Width, _image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                 newBmp.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
                 gr = System.Drawing.Graphics.FromImage(newBmp);
@@ -2725,6 +2727,9 @@ namespace EkRtfReport
             double horz, vert;
             horz = gr.DpiX;
             vert = gr.DpiY;
+            gr.Dispose();
+            if (newBmp != null)
+                newBmp.Dispose();
             double PSizeTwipX, PSizeTwipY, PSize, PSize2;
             PSizeTwipX = _image.Width * 2540 / horz;
             PSizeTwipY = _image.Height * 2540 / vert;
@@ -2827,6 +2832,7 @@ namespace EkRtfReport
 
             System.Drawing.Graphics gr;
             gr = null;
+            System.Drawing.Bitmap newBmp = null;
             try
             {
                 try
@@ -2835,7 +2841,6 @@ namespace EkRtfReport
                 }
                 catch
                 {
-                    System.Drawing.Bitmap newBmp;
                     newBmp = new System.Drawing.Bitmap(_image.Width, _image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     newBmp.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
                     gr = System.Drawing.Graphics.FromImage(newBmp);
@@ -2855,6 +2860,7 @@ namespace EkRtfReport
                 cBytesReqd = GdipEmfToWmfBits((IntPtr)hEmf, 0, tmp, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
                 System.Array.Resize<byte>(ref tmp, (int)(cBytesReqd));
                 GdipEmfToWmfBits((IntPtr)hEmf, cBytesReqd, tmp, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+                DeleteEnhMetaFile((IntPtr)hEmf);
 
                 return ByteArr2HexArr(tmp);
             }
@@ -2862,6 +2868,8 @@ namespace EkRtfReport
             {
                 if (gr != null)
                     gr.Dispose();
+                if (newBmp != null)
+                    newBmp.Dispose();
             }
         }
 
@@ -2870,6 +2878,7 @@ namespace EkRtfReport
 
             System.Drawing.Graphics gr;
             gr = null;
+            System.Drawing.Bitmap newBmp = null;
             try
             {
                 try
@@ -2878,7 +2887,6 @@ namespace EkRtfReport
                 }
                 catch
                 {
-                    System.Drawing.Bitmap newBmp;
                     newBmp = new System.Drawing.Bitmap(_image.Width, _image.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
                     newBmp.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
                     gr = System.Drawing.Graphics.FromImage(newBmp);
@@ -2898,6 +2906,7 @@ namespace EkRtfReport
                 cBytesReqd = GetEnhMetaFileBits((IntPtr)hEmf, 0, (byte[])null);
                 System.Array.Resize<byte>(ref tmp, (int)(cBytesReqd));
                 GetEnhMetaFileBits((IntPtr)hEmf, cBytesReqd, tmp);
+                DeleteEnhMetaFile((IntPtr)hEmf);
 
                 return ByteArr2HexArr(tmp);
             }
@@ -2905,6 +2914,8 @@ namespace EkRtfReport
             {
                 if (gr != null)
                     gr.Dispose();
+                if (newBmp != null)
+                    newBmp.Dispose();
             }
         }
 
@@ -3790,7 +3801,7 @@ namespace EkRtfReport
             BalanceStr = CountStringBalanceEmp(MPar);
             int bif;
             bif = 1;
-            while (CmLastId != rcbIfEnd && bif > 0)
+            while (bif > 0)
             {
                 CmReadItemInfo();
                 switch (CmLastId)
@@ -4138,7 +4149,7 @@ namespace EkRtfReport
             RawData = "";
             BalanceStr = CountStringBalanceEmp(MPar);
             bif = 1;
-            while (CmLastId != rcbScanEnd && bif > 0)
+            while (bif > 0)
             {
                 CmReadItemInfo();
                 switch (CmLastId)

@@ -311,7 +311,6 @@ namespace EkRtfStream
 
 			if (FStream.Position < FSize)
 			{
-				int curpos = (int)FStream.Position;
 				try
                 {
                     while (FStream.Position < FSize)
@@ -332,7 +331,7 @@ namespace EkRtfStream
 				    		if ((readchar == '}') && (prevchar != '\\')) j--;
 				    		
 				    		Bufferlen++;
-				    		prevchar = readchar;
+				    		prevchar = (prevchar == '\\' && readchar == '\\') ? ' ' : readchar; //"\\" - не экранирует следующий символ
 				    	} while (!((j<=0) || (Bufferlen==BufSize) ||(Bufferlen == k)));
 				    	if (j<=0) break;
 				    }
@@ -349,7 +348,7 @@ namespace EkRtfStream
 				    		Result=true;
 				    	}
 				    	else
-				    		FStream.Position = curpos; //ошибка - вернуться назад!!!
+				    		FStream.Position = FSize; //ошибка - группа не закрыта, пропустить её до конца потока
                 }
                 finally
                 {
@@ -386,7 +385,7 @@ namespace EkRtfStream
 				        	if ((readchar == '{') && (prevchar != '\\')) j++;
 				        	if ((readchar == '}') && (prevchar != '\\')) j--;
 				        	Bufferlen++;
-				        	prevchar = readchar;
+				        	prevchar = (prevchar == '\\' && readchar == '\\') ? ' ' : readchar;
 				        } while (!((j<=0) ||(Bufferlen==BufSize) || (Bufferlen == k)));
 				        if (j<=0) break;
 				    }
@@ -432,13 +431,13 @@ namespace EkRtfStream
 							if ((readchar == '{') && (prevchar != '\\')) j++;
 							if ((readchar == '}') && (prevchar != '\\')) j--;
 							Bufferlen++;
-							prevchar = readchar;
+							prevchar = (prevchar == '\\' && readchar == '\\') ? ' ' : readchar;
 						} while (!((j<=0) ||(Bufferlen==BlockSize) ||(Bufferlen == k)));
 						if (j<=0) break;
 					}
-					FStream.Position = prevpos;
 					if ((j == 0) && (k != 0))
 					{ //Группа прочитана, вычислить её размер
+						FStream.Position = prevpos;
 						EkRtfBase.EkRtfBase.CopyStream(FStream, FOutStream, Block * BlockSize + Bufferlen);
 						Result = true;
 					}
