@@ -1,6 +1,6 @@
 /*
  * ekgdi.c - stands in for the Windows metafile calls that EkRtf.cs
- * (src/EkRTF_VS2019/EkRtf/EkRtf.cs) P/Invokes to write pictures (FIMG):
+ * (src/EkRtfReport/EkRtf.cs) P/Invokes to write pictures (FIMG):
  *   gdi32.dll   CreateEnhMetaFile, CloseEnhMetaFile, GetEnhMetaFileBits,
  *               DeleteEnhMetaFile
  *   gdiplus.dll GdipEmfToWmfBits
