@@ -44,7 +44,7 @@ namespace EkRtfBase
         internal Encoding FWriteEncoding = Encoding.GetEncoding(28591);
         internal EkOutTabRec[] FOutTab;
         internal long FOutTabPos;
-        internal int FLang = 1033;
+        internal int FLang = EkRtfCons.EkLangID.wdEnglishUS;
         internal int FRTFStyleMode;
         internal Stack<int> FUcStack = new Stack<int>();
         internal int FUnicodeSkipCount = 1;

@@ -489,7 +489,7 @@ namespace EkRtfBase
 
         protected internal void CmSaveExprBeginItem(EkRowContent R, bool Gbl, bool Manage, int ScanNum)
         {
-            CmSaveItem(rcExpand, FPnt, R.NField, (int)R.fmt.FmtNumber, R.fmt.Precision, R.fmt.Decimals,
+            CmSaveItem(rcExpand, FPnt, R.NField, R.fmt.FmtNumber, R.fmt.Precision, R.fmt.Decimals,
                 R.fmt.ImgFmt, R.fmt.NDtStr, R.Field, R.sout, Gbl, Manage, ScanNum);
         }
 

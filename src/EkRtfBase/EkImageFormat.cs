@@ -33,10 +33,10 @@ namespace EkRtfBase {
         public EkColorStringList(System.Collections.ICollection c) : base(c) {}
 
         public int UseColor(string s) {
-            int i = IndexOf((object) s);
+            int i = IndexOf(s);
             if (i == -1) {
-                if (Count == 0) Add((object) ';');
-                i = Add((object) s);
+                if (Count == 0) Add(';');
+                i = Add(s);
 
             }
             return i;
@@ -82,7 +82,7 @@ namespace EkRtfBase {
 		protected internal void SetScaleX(ushort Value) {
 			// sets image horizontal scale based on original image
             if (Value < 1) Value = 1;
-            double f = (double) Value / (double) FScaleX;
+            double f = (double) Value / FScaleX;
 		  	FScaleX = Value;
             FSizeX = (ushort) Math.Round(FSizeX * f);
 			FSizeXmm *= f;
@@ -96,7 +96,7 @@ namespace EkRtfBase {
 		protected internal void SetScaleY(ushort Value) {
             // sets image vertical scale based on original image
             if (Value < 1) Value = 1;
-            double f = (double) Value / (double) FScaleY;
+            double f = (double) Value / FScaleY;
 		    FScaleY = Value;
             FSizeY = (ushort) Math.Round(FSizeY * f);
             FSizeYmm *= f;
@@ -155,15 +155,13 @@ namespace EkRtfBase {
 		public void FitScaleToX(ushort x) {
 			if (x < 1) x = 1;
 			double f = (double) x / FSizeX;
-			ushort s = (ushort) Math.Round(FScaleX * f);
-			SetScaleX(s);
+			SetScaleX((ushort) Math.Round(FScaleX * f));
 		}
 
 		public void FitScaleToY(ushort y) {
 			if (y < 1) y = 1;
 			double f = (double) y / FSizeY;
-			ushort s = (ushort) Math.Round(FScaleY * f);
-			SetScaleY(s);
+			SetScaleY((ushort) Math.Round(FScaleY * f));
 		}
 
 		public void SetSizeXY(ushort x, ushort y,double Xmm, double Ymm) {

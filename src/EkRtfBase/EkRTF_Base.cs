@@ -150,15 +150,14 @@ namespace EkRtfBase
 
         public int FindAlias(string Value)
         {
-            int ResultV;
+            int Result;
             int i;
             string TmpStr;
 
             Value = Value.ToUpper().Trim();
-            ResultV = -1;
-            var LastIndex = this.Count - 1;
+            Result = -1;
             i = 0;
-            var UpperIndex = LastIndex;
+            var UpperIndex = this.Count - 1;
             if (UpperIndex >= i)
             {
                 var StopIndex = UpperIndex + 1;
@@ -167,14 +166,14 @@ namespace EkRtfBase
                     TmpStr = this[i].Alias;
                     if (!String.ReferenceEquals(TmpStr, null) && (String.Compare(Value, TmpStr) == 0))
                     {
-                        ResultV = i;
+                        Result = i;
                         break;
                     }
                     i++;
                 } while (i != StopIndex);
             }
 
-            return ResultV;
+            return Result;
         }
 
         public void Insert(int Index, EkReportDataItem Value)
@@ -424,43 +423,36 @@ namespace EkRtfBase
 
         public bool ExistsListID(int n)
         {
-            bool Result = false;
             int i = 0;
             for (; i <= FListObj.Count - 1; i++)
                 if (System.Convert.ToInt32(((EkRTFListObject)FListObj[i]).ListID) == n)
                 {
-                    Result = true;
-                    return Result;
+                    return true;
                 }
             i = 0;
             for (; i <= FListNewObj.Count - 1; i++)
                 if (System.Convert.ToInt32(((EkRTFListObject)FListNewObj[i]).ListID) == n)
                 {
-                    Result = true;
-                    return Result;
+                    return true;
                 }
-            return Result;
+            return false;
         }
 
         public bool ExistsListTemplateID(int n)
         {
-            bool Result = false;
-
             int i = 0;
             for (; i <= FListObj.Count - 1; i++)
                 if (System.Convert.ToInt32(((EkRTFListObject)FListObj[i]).ListTemplateID) == n)
                 {
-                    Result = true;
-                    return Result;
+                    return true;
                 }
             i = 0;
             for (; i <= FListNewObj.Count - 1; i++)
                 if (System.Convert.ToInt32(((EkRTFListObject)FListNewObj[i]).ListTemplateID) == n)
                 {
-                    Result = true;
-                    return Result;
+                    return true;
                 }
-            return Result;
+            return false;
         }
 
         public int GetNewListID()
@@ -468,10 +460,9 @@ namespace EkRtfBase
             int Result = 0;
             if (FListObj.Count > 0) Result = System.Convert.ToInt32(((EkRTFListObject)FListObj[0]).ListID);
             else if (FListNewObj.Count > 0) Result = System.Convert.ToInt32(((EkRTFListObject)FListNewObj[0]).ListID);
-            var LastIndex = FListObj.Count - 1;
             int i = 0;
             int n;
-            var UpperIndex = LastIndex;
+            var UpperIndex = FListObj.Count - 1;
             if (UpperIndex >= i)
             {
                 var StopIndex = UpperIndex + 1;
@@ -482,9 +473,8 @@ namespace EkRtfBase
                     i++;
                 } while (i != StopIndex);
             }
-            LastIndex = FListNewObj.Count - 1;
             i = 0;
-            UpperIndex = LastIndex;
+            UpperIndex = FListNewObj.Count - 1;
             if (UpperIndex >= i)
             {
                 var StopIndex = UpperIndex + 1;
@@ -512,10 +502,9 @@ namespace EkRtfBase
             int Result = 0;
             if (FListObj.Count > 0) Result = System.Convert.ToInt32(((EkRTFListObject)FListObj[0]).ListTemplateID);
             else if (FListNewObj.Count > 0) Result = System.Convert.ToInt32(((EkRTFListObject)FListNewObj[0]).ListTemplateID);
-            var LastIndex = FListObj.Count - 1;
             int i = 0;
             int n;
-            var UpperIndex = LastIndex;
+            var UpperIndex = FListObj.Count - 1;
             if (UpperIndex >= i)
             {
                 var StopIndex = UpperIndex + 1;
@@ -526,9 +515,8 @@ namespace EkRtfBase
                     i++;
                 } while (i != StopIndex);
             }
-            LastIndex = FListNewObj.Count - 1;
             i = 0;
-            UpperIndex = LastIndex;
+            UpperIndex = FListNewObj.Count - 1;
             if (UpperIndex >= i)
             {
                 var StopIndex = UpperIndex + 1;
@@ -556,10 +544,9 @@ namespace EkRtfBase
             int Result = 0;
             if (FListOverrideObj.Count > 0) Result = System.Convert.ToInt32(((EkRTFListOverrideObject)FListOverrideObj[0]).LsID);
             else if (FListOverrideNewObj.Count > 0) Result = System.Convert.ToInt32(((EkRTFListOverrideObject)FListOverrideNewObj[0]).LsID);
-            var LastIndex = FListOverrideObj.Count - 1;
             int i = 0;
             int n;
-            var UpperIndex = LastIndex;
+            var UpperIndex = FListOverrideObj.Count - 1;
             if (UpperIndex >= i)
             {
                 var StopIndex = UpperIndex + 1;
@@ -570,9 +557,8 @@ namespace EkRtfBase
                     i++;
                 } while (i != StopIndex);
             }
-            LastIndex = FListOverrideNewObj.Count - 1;
             i = 0;
-            UpperIndex = LastIndex;
+            UpperIndex = FListOverrideNewObj.Count - 1;
             if (UpperIndex >= i)
             {
                 var StopIndex = UpperIndex + 1;

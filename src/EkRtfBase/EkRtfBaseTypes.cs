@@ -35,10 +35,9 @@ namespace EkRtfBase
         public int id;
     }   // structure EkOutTabRec
 
-    #region Types of Combobox Bands
-    // possible values for Kind of "MyComboBandKind" property
+    #region Types of template fields
     /// <summary>
-    /// Represents the bands of the "Combobox".
+    /// Represents the kind of content of a template field.
     /// </summary>
     public enum EkRcTypes : byte
     {
