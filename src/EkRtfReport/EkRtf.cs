@@ -88,15 +88,15 @@ namespace EkRtfReport
         internal string FLastErrMsg;
 
         [DllImport("gdi32.dll", EntryPoint = "GetEnhMetaFileBits", CharSet = CharSet.Ansi, SetLastError = true)]
-        internal static extern uint GetEnhMetaFileBits(IntPtr Handle, uint Size, [Out] params Byte[] p3);
+        internal static extern uint GetEnhMetaFileBits(IntPtr Handle, uint Size, [Out] params Byte[] lpData);
         [DllImport("gdi32.dll", EntryPoint = "GetEnhMetaFileBits", CharSet = CharSet.Ansi, SetLastError = true)]
-        internal static extern uint GetEnhMetaFileBits(IntPtr Handle, uint Size, IntPtr p3);
+        internal static extern uint GetEnhMetaFileBits(IntPtr Handle, uint Size, IntPtr lpData);
         [DllImport("gdi32.dll", EntryPoint = "CloseEnhMetaFile", CharSet = CharSet.Ansi, SetLastError = true)]
         internal static extern IntPtr CloseEnhMetaFile(IntPtr hdc);
         [DllImport("gdi32.dll", EntryPoint = "DeleteEnhMetaFile", CharSet = CharSet.Ansi, SetLastError = true)]
         internal static extern bool DeleteEnhMetaFile(IntPtr hemf);
         [DllImport("gdi32.dll", EntryPoint = "CreateEnhMetaFile")]
-        internal static unsafe extern IntPtr CreateEnhMetaFile(IntPtr hdcRef, string lpFileName, void* p, string lpDescription);
+        internal static unsafe extern IntPtr CreateEnhMetaFile(IntPtr hdcRef, string lpFileName, void* lpRect, string lpDescription);
 
         [DllImport("gdiplus.dll", EntryPoint = "GdipEmfToWmfBits", CharSet = CharSet.Ansi, SetLastError = true)]
         internal static extern uint GdipEmfToWmfBits(IntPtr _hEmf, uint _bufferSize, Byte[] _buffer, uint _mappingMode, EmfToWmfBitsFlags _flags);
@@ -2332,10 +2332,10 @@ namespace EkRtfReport
             CmSaveExprEndItem();
             MCMpos = CmPos;
             MPar = KillPar();
-            EkReportDataItem tmpgbl;
-            tmpgbl = null;
+            EkReportDataItem ScanDataSet;
+            ScanDataSet = null;
             CmSaveIfItem(ref fldoutstr, ref MPar, Scs.ScCount + 1, imScanState);
-            Scs.EnterScan(MCMpos, Pnt, tmpgbl, SPage, SNoEof, imLoc2, condition, lcIfBegin);
+            Scs.EnterScan(MCMpos, Pnt, ScanDataSet, SPage, SNoEof, imLoc2, condition, lcIfBegin);
             if (LastBoundaryPnt == -1)
                 LastBoundaryPnt = KwdPnt;
         }
@@ -2730,13 +2730,13 @@ namespace EkRtfReport
             gr.Dispose();
             if (newBmp != null)
                 newBmp.Dispose();
-            double PSizeTwipX, PSizeTwipY, PSize, PSize2;
-            PSizeTwipX = _image.Width * 2540 / horz;
-            PSizeTwipY = _image.Height * 2540 / vert;
-            PSize = _image.Width * 1440 / horz;
-            PSize2 = _image.Height * 1440 / vert;
+            double PSizeHimetricX, PSizeHimetricY, PGoalTwipX, PGoalTwipY;
+            PSizeHimetricX = _image.Width * 2540 / horz;
+            PSizeHimetricY = _image.Height * 2540 / vert;
+            PGoalTwipX = _image.Width * 1440 / horz;
+            PGoalTwipY = _image.Height * 1440 / vert;
             EkImageFormat imgfmt;
-            imgfmt = new EkImageFormat((ushort)_image.Width, (ushort)_image.Height, PSizeTwipX / 100, PSizeTwipY / 100);
+            imgfmt = new EkImageFormat((ushort)_image.Width, (ushort)_image.Height, PSizeHimetricX / 100, PSizeHimetricY / 100);
             if (FOnImageFormat != null)
             {
                 EkImageFormatArgs imgfmtargs;
@@ -2748,15 +2748,15 @@ namespace EkRtfReport
             }
             if (imgfmt.Border.ColorIndex > ColorCount - 1)
                 imgfmt.SetBorderType(imgfmt.Border.BrType, imgfmt.Border.Width, 0);
-            if (imgfmt.SizeXmm != PSizeTwipX / 100 && imgfmt.SizeXmm > 0)
-                PSize = (PSize * imgfmt.SizeXmm) / (PSizeTwipX / 100);
-            if (imgfmt.SizeYmm != PSizeTwipY / 100 && imgfmt.SizeYmm > 0)
-                PSize2 = (PSize2 * imgfmt.SizeYmm) / (PSizeTwipY / 100);
+            if (imgfmt.SizeXmm != PSizeHimetricX / 100 && imgfmt.SizeXmm > 0)
+                PGoalTwipX = (PGoalTwipX * imgfmt.SizeXmm) / (PSizeHimetricX / 100);
+            if (imgfmt.SizeYmm != PSizeHimetricY / 100 && imgfmt.SizeYmm > 0)
+                PGoalTwipY = (PGoalTwipY * imgfmt.SizeYmm) / (PSizeHimetricY / 100);
             if (ImgType == gmWmf)
                 tmpS = "\\pict\\wmetafile8";
             else
                 tmpS = "\\pict\\emfblip";
-            tmpS = "{" + tmpS + "\\picw" + Convert.ToString(Math.Round(PSizeTwipX)) + "\\pich" + Convert.ToString(Math.Round(PSizeTwipY)) + "\\picwgoal" + Convert.ToString(Math.Round(PSize)) + "\\pichgoal" + Convert.ToString(Math.Round(PSize2));
+            tmpS = "{" + tmpS + "\\picw" + Convert.ToString(Math.Round(PSizeHimetricX)) + "\\pich" + Convert.ToString(Math.Round(PSizeHimetricY)) + "\\picwgoal" + Convert.ToString(Math.Round(PGoalTwipX)) + "\\pichgoal" + Convert.ToString(Math.Round(PGoalTwipY));
             switch (imgfmt.Border.BrType)
             {
                 case EkImageBorderType.brSingle:
@@ -2812,17 +2812,13 @@ namespace EkRtfReport
             int Mx;
             Mx = Source != null ? Source.Length : 0;
             byte[] tmp;
-            tmp = new byte[Mx + Mx - 1 + 1];
+            tmp = new byte[Mx + Mx];
             for (uint i = 0; i <= Mx - 1; i++)
             {
                 byte tby;
                 tby = Source[i];
-                byte td4;
-                td4 = Numbers[((240 & tby) >> 4)];
-                byte td1;
-                td1 = Numbers[(15 & tby)];
-                tmp[i + i] = td4;
-                tmp[i + i + 1] = td1;
+                tmp[i + i] = Numbers[((240 & tby) >> 4)];
+                tmp[i + i + 1] = Numbers[(15 & tby)];
             }
             return tmp;
         }
@@ -2849,18 +2845,18 @@ namespace EkRtfReport
                 gdc = gr.GetHdc();
                 IntPtr hemfh;
                 hemfh = CreateEnhMetaFile(gdc, null, null, null);
-                gr.ReleaseHdc((IntPtr)gdc);
+                gr.ReleaseHdc(gdc);
                 gr.Dispose();
-                gr = System.Drawing.Graphics.FromHdc((IntPtr)hemfh);
+                gr = System.Drawing.Graphics.FromHdc(hemfh);
                 gr.DrawImageUnscaled(_image, 0, 0);
                 IntPtr hEmf;
-                hEmf = CloseEnhMetaFile((IntPtr)hemfh);
+                hEmf = CloseEnhMetaFile(hemfh);
                 Byte[] tmp = null;
                 uint cBytesReqd;
-                cBytesReqd = GdipEmfToWmfBits((IntPtr)hEmf, 0, tmp, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+                cBytesReqd = GdipEmfToWmfBits(hEmf, 0, tmp, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
                 System.Array.Resize<byte>(ref tmp, (int)(cBytesReqd));
-                GdipEmfToWmfBits((IntPtr)hEmf, cBytesReqd, tmp, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
-                DeleteEnhMetaFile((IntPtr)hEmf);
+                GdipEmfToWmfBits(hEmf, cBytesReqd, tmp, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+                DeleteEnhMetaFile(hEmf);
 
                 return ByteArr2HexArr(tmp);
             }
@@ -2895,18 +2891,18 @@ namespace EkRtfReport
                 gdc = gr.GetHdc();
                 IntPtr hemfh;
                 hemfh = CreateEnhMetaFile(gdc, null, null, null);
-                gr.ReleaseHdc((IntPtr)gdc);
+                gr.ReleaseHdc(gdc);
                 gr.Dispose();
-                gr = System.Drawing.Graphics.FromHdc((IntPtr)hemfh);
+                gr = System.Drawing.Graphics.FromHdc(hemfh);
                 gr.DrawImageUnscaled(_image, 0, 0);
                 IntPtr hEmf;
-                hEmf = CloseEnhMetaFile((IntPtr)hemfh);
+                hEmf = CloseEnhMetaFile(hemfh);
                 Byte[] tmp = null;
                 uint cBytesReqd;
-                cBytesReqd = GetEnhMetaFileBits((IntPtr)hEmf, 0, (byte[])null);
+                cBytesReqd = GetEnhMetaFileBits(hEmf, 0, (byte[])null);
                 System.Array.Resize<byte>(ref tmp, (int)(cBytesReqd));
-                GetEnhMetaFileBits((IntPtr)hEmf, cBytesReqd, tmp);
-                DeleteEnhMetaFile((IntPtr)hEmf);
+                GetEnhMetaFileBits(hEmf, cBytesReqd, tmp);
+                DeleteEnhMetaFile(hEmf);
 
                 return ByteArr2HexArr(tmp);
             }
@@ -2924,9 +2920,7 @@ namespace EkRtfReport
 
             if (b1.Width == 0 || b1.Height == 0)
                 return;
-            string tmpS;
-            tmpS = GetImagePrefix(b1, gmWmf, ref fmt);
-            wr(tmpS);
+            wr(GetImagePrefix(b1, gmWmf, ref fmt));
             Byte[] b;
             b = CreateRtfImageWMF(b1);
             wrBlock(b, 0, b != null ? b.Length : 0);
@@ -2939,9 +2933,7 @@ namespace EkRtfReport
 
             if (b1.Width == 0 || b1.Height == 0)
                 return;
-            string tmpS;
-            tmpS = GetImagePrefix(b1, gmEmf, ref fmt);
-            wr(tmpS);
+            wr(GetImagePrefix(b1, gmEmf, ref fmt));
             Byte[] b;
             b = CreateRtfImageEMF(b1);
             wrBlock(b, 0, b != null ? b.Length : 0);
@@ -3307,9 +3299,7 @@ namespace EkRtfReport
                 }
                 return result;
             }
-            string z;
-            z = TempValue.ToString();
-            result = z.TrimEnd(' ');
+            result = TempValue.ToString().TrimEnd(' ');
             if (FEkFormats.EkBaseFormatsArr[fmt.FmtNumber].IsFloat)
                 MakeFloatString(ref result, fmt);
             else
@@ -3971,9 +3961,7 @@ namespace EkRtfReport
                 while (CmLastId != rcbScanEntry)
                 {
                     CmReadItemInfo();
-                    int udfnumber;
-                    udfnumber = CmLastId;
-                    if (udfnumber == rcbScanWhileBegin || udfnumber == rcbScanBegin)
+                    if (CmLastId == rcbScanWhileBegin || CmLastId == rcbScanBegin)
                     {
                         if (CmLastId == rcbScanBegin)
                             CmReadScanItem(ref fldoutstr, ref MPar, ref Mn);
@@ -3991,7 +3979,7 @@ namespace EkRtfReport
                         }
                         continue;
                     }
-                    if (udfnumber == rcbScanEntry)
+                    if (CmLastId == rcbScanEntry)
                     {
                         CmReadScanEntryItem(ref fldoutstr, ref MPar, ref Mn);
                         continue;
@@ -4613,9 +4601,7 @@ namespace EkRtfReport
                     fmtvar = new EkFieldFormat(0, 0, 0, 0, 0);
                     fmtvar.FmtNumber = 0;
                     RParam = fldnum(ref fldname, ref fmtvar);
-                    string tmp;
-                    tmp = "Type = " + RParam + " Field = " + fldname + " Scan level = " + Scs.ScLevel + "\r\n";
-                    PrintRTI(tmp);
+                    PrintRTI("Type = " + RParam + " Field = " + fldname + " Scan level = " + Scs.ScLevel + "\r\n");
                     switch (RParam)
                     {
                         case rcbIfElsif:
@@ -4872,16 +4858,13 @@ namespace EkRtfReport
                                         wr("{");
                                     for (vx = 1; vx <= Scs.CurrentScanInfo.FullBalance; vx++)
                                         wr("}");
-                                    RParam = Scs.CurrentScanInfo.EntryCmPosition;
-                                    CmStream.Position = RParam;
+                                    CmStream.Position = Scs.CurrentScanInfo.EntryCmPosition;
                                     CmReadItemInfo();
-                                    int udfnumber;
-                                    udfnumber = CmLastId;
-                                    if (udfnumber == rcbScanWhileBegin)
+                                    if (CmLastId == rcbScanWhileBegin)
                                         CmReadScanWhileItem(ref fldoutstr, ref MPar, ref ifn);
-                                    else if (udfnumber == rcbScanEntry)
+                                    else if (CmLastId == rcbScanEntry)
                                         CmReadScanEntryItem(ref fldoutstr, ref MPar, ref ifn);
-                                    else if (udfnumber == rcbScanBegin)
+                                    else if (CmLastId == rcbScanBegin)
                                         CmReadScanItem(ref fldoutstr, ref MPar, ref ifn);
                                     Pnt = Scs.ScanEntryPnt;
                                     wr(MPar);
@@ -4936,9 +4919,7 @@ namespace EkRtfReport
                             {
                                 this.PrintRTI("-3 -21 Scan or ScanWhile\r\n");
                                 ifn = 0;
-                                int udfnumber;
-                                udfnumber = CmLastId;
-                                if (udfnumber == rcbScanBegin)
+                                if (CmLastId == rcbScanBegin)
                                     CmReadScanItem(ref fldoutstr, ref MPar, ref ifn);
                                 else
                                     CmReadScanWhileItem(ref fldoutstr, ref MPar, ref ifn);
