@@ -144,8 +144,7 @@ namespace EkRtfStream
                 int I = 4;
                 for (; I <= l && EkRtfBase.EkRtfBase.Digit(s[I - 1]); I++
                     ) ;
-                string s1 = EkRtfBase.EkRtfBase.Copy(s, 4, I - 4);
-                FStrings[FCount - 1].n = Convert.ToUInt32(s1);
+                FStrings[FCount - 1].n = Convert.ToUInt32(EkRtfBase.EkRtfBase.Copy(s, 4, I - 4));
                 FStrings[FCount - 1].text = EkRtfBase.EkRtfBase.Copy(s, I, l);
                 if (FStrings[FCount - 1].n > FHighNumber)
                     FHighNumber = (int)FStrings[FCount - 1].n;
@@ -171,9 +170,8 @@ namespace EkRtfStream
                 int I = 4;
                 for (; I <= l && EkRtfBase.EkRtfBase.Digit(s[I - 1]); I++
                     ) ;
-                string s1 = EkRtfBase.EkRtfBase.Copy(s, 4, I - 4);
                 EKFontStr b;
-                b.n = Convert.ToUInt32(s1);
+                b.n = Convert.ToUInt32(EkRtfBase.EkRtfBase.Copy(s, 4, I - 4));
                 b.text = EkRtfBase.EkRtfBase.Copy(s, I, l);
 
                 int n = (int)b.n;

@@ -152,7 +152,7 @@ namespace EkRtfStream
                     int maxIndex = (FRepl != null ? FRepl.Length : 0) - 1;
                     do
                     {
-                        int medIndex = minIndex + (int) Math.Round((double) ((maxIndex - minIndex) / 2.0));
+                        int medIndex = minIndex + (int) Math.Round((maxIndex - minIndex) / 2.0);
                         if (n == FRepl[medIndex].old)
                         {
                             minIndex = medIndex;
@@ -185,7 +185,7 @@ namespace EkRtfStream
                     int maxIndex = (FRepl != null ? FRepl.Length : 0) - 1;
                     do
                     {
-                        int medIndex = minIndex + (int) Math.Round((double) ((maxIndex - minIndex) / 2.0));
+                        int medIndex = minIndex + (int) Math.Round((maxIndex - minIndex) / 2.0);
                         if (n == FRepl[medIndex].old)
                         {
                             minIndex = medIndex;

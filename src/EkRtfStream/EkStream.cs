@@ -64,9 +64,7 @@ namespace EkRtfStream
 			bool proc_ = true;
 			try
 			{
-				int idx;
-				idx = FStackCur + 1;
-				if (FStackSize <= idx)
+				if (FStackSize <= FStackCur + 1)
 				{
 					Array.Resize(ref FPositionStack, FStackSize + 1);
 					FStackSize++;
@@ -116,7 +114,7 @@ namespace EkRtfStream
                     ushort rcount = (ushort)FStream.Read(bufread.Mem, 0, 100);
                     if (rcount > 0)
                     {
-                        char readchr = (char)bufread[0];
+                        char readchr = bufread[0];
                         switch (readchr)
                         {
                             case '{':
@@ -130,7 +128,7 @@ namespace EkRtfStream
                             case '\\':
                             if (rcount > 1)
                             {
-                                 readchr = (char)bufread[1]; 
+                                 readchr = bufread[1]; 
                                 if (EkRtfBase.EkRtfBase.Letter(readchr))
                                 {
                                     int bufindex = 2;
@@ -139,20 +137,20 @@ namespace EkRtfStream
                                     {
                                         FLastRead += readchr;
                                         bufindex++;
-                                        if (bufindex <= rcount) readchr = (char)bufread[bufindex - 1]; else readchr = '\0';
+                                        if (bufindex <= rcount) readchr = bufread[bufindex - 1]; else readchr = '\0';
                                     }
                                     FLastKey = FLastRead;
                                     if (readchr == '-' && bufindex <= rcount)
                                     {
                                         FLastParam += readchr;
                                         bufindex++;
-                                        if (bufindex <= rcount) readchr = (char)bufread[bufindex - 1]; else readchr = '\0';
+                                        if (bufindex <= rcount) readchr = bufread[bufindex - 1]; else readchr = '\0';
                                     }
                                     while (EkRtfBase.EkRtfBase.Digit(readchr) && bufindex <= rcount)
                                     {
                                         FLastParam += readchr;
                                         bufindex++;
-                                        if (bufindex <= rcount) readchr = (char)bufread[bufindex - 1]; else readchr = '\0';
+                                        if (bufindex <= rcount) readchr = bufread[bufindex - 1]; else readchr = '\0';
                                     }
                                     FLastRead += FLastParam;
                                     if (readchr == ' ')
@@ -182,7 +180,7 @@ namespace EkRtfStream
                                             if (rcount > 3)
                                             {
                                             result = EKkwType.kwHexChar;
-                                            FLastRead = "\\'" + (char)bufread[2] + (char)bufread[3];
+                                            FLastRead = "\\'" + bufread[2] + bufread[3];
                                             }
                                             else
                                             {
@@ -190,7 +188,7 @@ namespace EkRtfStream
                                                 FLastRead = @"\'";
                                                 if (rcount == 3)
                                                 {
-                                                    FLastRead += (char)bufread[2];
+                                                    FLastRead += bufread[2];
                                                 }
                                             }
                                             break;
@@ -222,8 +220,7 @@ namespace EkRtfStream
                             FLastRead = readchr + "";
                             break;
                         }
-                        int newoffset = FLastRead.Length;
-                        FStream.Position = curpos + newoffset;
+                        FStream.Position = curpos + FLastRead.Length;
                     }
                 }
                 finally
@@ -234,9 +231,9 @@ namespace EkRtfStream
 			return result;
 		}
 
-		protected internal bool SeekStr(string FTests)
+		protected internal bool SeekStr(string SubStr)
 		{
-			//поиск строки FTests 
+			//поиск строки SubStr 
 			//используется буфер размером BufSize в байтах (BufSize)
 			//поиск начинается с текущей позиции входного файла поток[FPos]
 			//возвращает true если подстрока найдена
@@ -244,7 +241,7 @@ namespace EkRtfStream
 			//при false - возвращает позицию на исходное место
 			
 			int blocknum = -1;
-			int numofchars = FTests == null ? 0 : FTests.Length;
+			int numofchars = SubStr == null ? 0 : SubStr.Length;
 			bool DidFind = false;
 			long oldpos = FStream.Position;
 			int BufSize = 1000;
@@ -261,12 +258,12 @@ namespace EkRtfStream
 					buframeoffset = 0;
 					while (buframeoffset+numofchars-1 < rcount)
 					{
-						if (FTests[0] == (char) bufread[buframeoffset])
+						if (SubStr[0] == bufread[buframeoffset])
 						{
 							DidFind = true;
 							for (int charindex = 1; charindex <= numofchars - 1; charindex++)
 							{
-								if (FTests[0 + charindex] != (char) bufread[buframeoffset + charindex])
+								if (SubStr[0 + charindex] != bufread[buframeoffset + charindex])
 								{
 									DidFind = false;
 									break;
@@ -300,7 +297,7 @@ namespace EkRtfStream
 			//				Count - его количество символов.
 			int BufSize=500;
 			bool Result=false;
-			int TempBlockSize = -1;
+			int LastBlock = -1;
 			EkGetMem[] SBlock = null;
 			int j=0;
 			int k=0;
@@ -318,14 +315,14 @@ namespace EkRtfStream
 				    	Bufferlen = 0;
 				    	
 				    	EkGetMem tempbuf = new EkGetMem(BufSize);
-				    	TempBlockSize++;
-				    	Array.Resize(ref SBlock, TempBlockSize + 1);
+				    	LastBlock++;
+				    	Array.Resize(ref SBlock, LastBlock + 1);
 				    	
-				    	SBlock[TempBlockSize]=tempbuf;
-				    	k = FStream.Read(SBlock[TempBlockSize].Mem, 0, BufSize);
+				    	SBlock[LastBlock]=tempbuf;
+				    	k = FStream.Read(SBlock[LastBlock].Mem, 0, BufSize);
 				    	do
 				    	{
-				    		char readchar = (char) SBlock[TempBlockSize][Bufferlen];
+				    		char readchar = SBlock[LastBlock][Bufferlen];
 				    		
 				    		if ((readchar == '{') && (prevchar != '\\')) j++;
 				    		if ((readchar == '}') && (prevchar != '\\')) j--;
@@ -338,12 +335,12 @@ namespace EkRtfStream
 				    if ((j == 0) && (k != 0))
 				    	{ //Группа прочитана, вычислить её размер
 				    		FStream.Position -= k - Bufferlen; //переместить назад входной поток!!!
-				    		Count = TempBlockSize * BufSize + Bufferlen; //пересчитать размер группы
+				    		Count = LastBlock * BufSize + Bufferlen; //пересчитать размер группы
 				    		Buffer = new EkGetMem(Count + 1);
 				    		
-				    		for (int i = 0; i <= TempBlockSize - 1; i++)
+				    		for (int i = 0; i <= LastBlock - 1; i++)
 				    			Array.Copy(SBlock[i].Mem,0,Buffer.Mem,i*BufSize, BufSize);
-				    		Array.Copy(SBlock[TempBlockSize].Mem,0,Buffer.Mem,TempBlockSize*BufSize,Bufferlen);
+				    		Array.Copy(SBlock[LastBlock].Mem,0,Buffer.Mem,LastBlock*BufSize,Bufferlen);
 				    		Buffer[Count]='\0';
 				    		Result=true;
 				    	}
@@ -381,7 +378,7 @@ namespace EkRtfStream
 				        k = FStream.Read(Buf.Mem, 0, BufSize);
 				        do
 				        {
-				        	char readchar = (char) Buf[Bufferlen];
+				        	char readchar = Buf[Bufferlen];
 				        	if ((readchar == '{') && (prevchar != '\\')) j++;
 				        	if ((readchar == '}') && (prevchar != '\\')) j--;
 				        	Bufferlen++;
@@ -427,7 +424,7 @@ namespace EkRtfStream
 						k = FStream.Read(buf.Mem, 0, BlockSize);
 						do
 						{
-							char readchar = (char)buf[Bufferlen];
+							char readchar = buf[Bufferlen];
 							if ((readchar == '{') && (prevchar != '\\')) j++;
 							if ((readchar == '}') && (prevchar != '\\')) j--;
 							Bufferlen++;
@@ -458,15 +455,15 @@ namespace EkRtfStream
 			int r = EkRtfStream.kwtable.Length - 1;
 			while (true)
 			{
-				int m = (int) (l + Math.Round(((decimal)( r-l) / 2.0M)));
+				int m = (int) (l + Math.Round(((r-l) / 2.0M)));
 				string readkeyword = EkRtfStream.kwtable[m].n;
-				int globalCmp = l_lastkey == readkeyword ? 0 : l_lastkey.CompareTo(readkeyword);
-				if (globalCmp == 0)
+				int cmp = l_lastkey == readkeyword ? 0 : l_lastkey.CompareTo(readkeyword);
+				if (cmp == 0)
 				{
 					l = m;
 					break;
 				}
-				if (globalCmp < 0)
+				if (cmp < 0)
 					r = m;
 				else
 					l = m;
@@ -500,7 +497,7 @@ namespace EkRtfStream
 							char readchar = new char();
 							while ((i < Count) && (readchar != '{'))
 							{
-								readchar = (char) Buffer[i];
+								readchar = Buffer[i];
 								i++;
 							}
 							if (readchar == '{')
@@ -509,7 +506,7 @@ namespace EkRtfStream
 								string tempstr = "{";
 								while ((i < Count) && (bracketcounter > 0))
 								{
-									char currentchar = (char) Buffer[i];
+									char currentchar = Buffer[i];
 									tempstr += currentchar;
 									if (currentchar == '{') bracketcounter++;
 									if (currentchar == '}') bracketcounter--;
@@ -552,7 +549,7 @@ namespace EkRtfStream
 						string tempstr = "";
 						while ((pos < count) && (readchar != ';'))
 						{
-							readchar = (char) buffer[pos];
+							readchar = buffer[pos];
 							tempstr += readchar;
 							pos++;
 						}
@@ -588,7 +585,7 @@ namespace EkRtfStream
 						char readchar = ' ';
 						while ((pos < count) && (readchar != '{'))
 						{
-							readchar = (char) buffer[pos];
+							readchar = buffer[pos];
 							pos++;
 						}
 						if (readchar == '{')
@@ -597,7 +594,7 @@ namespace EkRtfStream
 							string tempstr = "{";
 							while ((pos < count) && (bracketcounter > 0))
 							{
-								char currentchar = (char) buffer[pos];
+								char currentchar = buffer[pos];
 								tempstr += currentchar;
 								if (currentchar == '{') bracketcounter++;
 								if (currentchar == '}') bracketcounter--;
@@ -765,21 +762,21 @@ namespace EkRtfStream
 			int Count = 0;
 			bool Result = ReadGroup(ref Buffer, ref Count);
 			if ((Result == false) || (Count < 13)) return Result;
-			EkStream FListParser = null;
-			List<string> FOutputStrings = null;
-			List<string> OnlyForUsingStrsList = new List<string>();
+			EkStream ListParser = null;
+			List<string> PictStrings = null;
+			List<string> ColorKeyWords = new List<string>();
 			Stream RTFListTableStream=null;
 			string s="";
-			//выделить группу для работы в таблице строк и послать ее в FListParser
+			//выделить группу для работы в таблице строк и послать ее в ListParser
 			for (int i = 0; i <= Count; i++)
 				s += Buffer[i];
 			RTFListTableStream = new MemoryStream(Encoding.ASCII.GetBytes(s));
 			RTFListTableStream.Seek(0, SeekOrigin.Begin);
-			FListParser = new EkStream(FOwner, RTFListTableStream);
-			//заполнить FListparser до конца
+			ListParser = new EkStream(FOwner, RTFListTableStream);
+			//заполнить ListParser до конца
 			List<string> flpmeminput = new List<string>();
-			FOutputStrings = new List<string>();
-			if (FListParser.ProcessToStringList(ref flpmeminput))
+			PictStrings = new List<string>();
+			if (ListParser.ProcessToStringList(ref flpmeminput))
 			{
 				//извлечь списочки пиктуре в отдельную таблицу строк 
 				int i = EkRtfBase.EkRtfBase.Pos("\\LISTPICTURE", s.ToUpper()); //есть пикчии!
@@ -801,7 +798,7 @@ namespace EkRtfStream
 							if (WriteAllToString && (picturebcount==bracketscounter))
 							{
 								FOwner.PrintRTI(@"CurrentPictStr=" + CurrentPictStr);
-								FOutputStrings.Add(CurrentPictStr);
+								PictStrings.Add(CurrentPictStr);
 								WriteAllToString = false;
 								picturebcount = 0;
 								CurrentPictStr = "";
@@ -817,22 +814,22 @@ namespace EkRtfStream
 						}
 						if (WriteAllToString) CurrentPictStr += curreaditem;
 					}
-					//теоретически - FOutputStrings - набор строчек рисунков!
+					//теоретически - PictStrings - набор строчек рисунков!
 					//а теперь вставить эти строчки в таблицу списочков FPictList основного документа FOwner
-					for (int j = 0; j <= FOutputStrings.Count-1; j++)
+					for (int j = 0; j <= PictStrings.Count-1; j++)
 					{
 						int NewPictIdx = j;
-						int PictIdx = FOwner.RTFListTable.PictList.IndexOf(FOutputStrings[j]);
+						int PictIdx = FOwner.RTFListTable.PictList.IndexOf(PictStrings[j]);
 						FOwner.PrintRTI(@"Поиск в основном документе NewPictIdx=" + Convert.ToString(PictIdx));
 						if (PictIdx == -1)
 						{
-							PictIdx = FOwner.RTFListTable.PictListNew.IndexOf(FOutputStrings[j]);
+							PictIdx = FOwner.RTFListTable.PictListNew.IndexOf(PictStrings[j]);
 							FOwner.PrintRTI(@"Поиск в добавленных NewPictIdx=" + Convert.ToString(PictIdx));
 							if (PictIdx > -1) PictIdx = PictIdx + FOwner.RTFListTable.PictList.Count;
 						}
 						if (PictIdx == -1)
 						{
-							FOwner.RTFListTable.PictListNew.Add(FOutputStrings[j]);
+							FOwner.RTFListTable.PictListNew.Add(PictStrings[j]);
 							PictIdx = FOwner.RTFListTable.PictListNew.Count - 1;
 							FOwner.PrintRTI(@"FOwner.RTFListTable.PictListNew.Add");
 							PictIdx = PictIdx + FOwner.RTFListTable.PictList.Count;
@@ -855,16 +852,16 @@ namespace EkRtfStream
 				string CurrentListStrForCmp = "";
 				bool WriteAll = false;
 
-				OnlyForUsingStrsList.Clear();
-				OnlyForUsingStrsList.Add(@"\CB");
-				OnlyForUsingStrsList.Add(@"\CF");
-				OnlyForUsingStrsList.Add(@"\BRDRCF");
-				OnlyForUsingStrsList.Add(@"\CBPAT");
-				OnlyForUsingStrsList.Add(@"\CFPAT");
-				OnlyForUsingStrsList.Add(@"\CHCBPAT");
-				OnlyForUsingStrsList.Add(@"\CHCFPAT");
-				OnlyForUsingStrsList.Add(@"\PNCF");
-				OnlyForUsingStrsList.Add(@"\ULC");
+				ColorKeyWords.Clear();
+				ColorKeyWords.Add(@"\CB");
+				ColorKeyWords.Add(@"\CF");
+				ColorKeyWords.Add(@"\BRDRCF");
+				ColorKeyWords.Add(@"\CBPAT");
+				ColorKeyWords.Add(@"\CFPAT");
+				ColorKeyWords.Add(@"\CHCBPAT");
+				ColorKeyWords.Add(@"\CHCFPAT");
+				ColorKeyWords.Add(@"\PNCF");
+				ColorKeyWords.Add(@"\ULC");
 
 				for (int j = 0; j <= flpmeminput.Count-1; j++)
 				{
@@ -916,18 +913,15 @@ namespace EkRtfStream
 					}
 					if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, 15) == @"\LISTTEMPLATEID")//15
 					{
-						int j1 = lsearch.Length;
-						ListTemplateID = EkRtfBase.EkRtfBase.Copy(lsearch, 16, j1 - 15).Trim();//16
+						ListTemplateID = EkRtfBase.EkRtfBase.Copy(lsearch, 16, lsearch.Length - 15).Trim();//16
 					}
 					if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, 7) == @"\LISTID")
 					{
-						int j1 = lsearch.Length;
-						ListID = EkRtfBase.EkRtfBase.Copy(lsearch, 8, j1 - 7).Trim();
+						ListID = EkRtfBase.EkRtfBase.Copy(lsearch, 8, lsearch.Length - 7).Trim();
 					}
 					if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, 13) == @"\LEVELPICTURE")
 					{
-						int j1 = lsearch.Length;
-						string OldID = EkRtfBase.EkRtfBase.Copy(lsearch, 14, j1 - 13).Trim();
+						string OldID = EkRtfBase.EkRtfBase.Copy(lsearch, 14, lsearch.Length - 13).Trim();
 						string NewID = Convert.ToString(FPictListRepl.Old2New(Convert.ToInt32(OldID))).Trim();
 						FOwner.PrintRTI(@"Замена \levelpictureID: было  " + lsearch);
 						lsearch = @"\levelpicture" + NewID;
@@ -937,8 +931,7 @@ namespace EkRtfStream
 					if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, 2) == @"\F")
 						if (lsearchupp[2] < 'A' || lsearchupp[2] > 'Z')
 						{
-							int j1 = lsearch.Length;
-							int OldID1 = Convert.ToInt32(EkRtfBase.EkRtfBase.Copy(lsearch, 3, j1 - 2).Trim());
+							int OldID1 = Convert.ToInt32(EkRtfBase.EkRtfBase.Copy(lsearch, 3, lsearch.Length - 2).Trim());
 							int NewID1 = FontTable.Old2New(OldID1);
 							FOwner.PrintRTI(@"Замена \F было  " + lsearch);
 							lsearch = @"\f" + Convert.ToString(NewID1).Trim();
@@ -949,8 +942,7 @@ namespace EkRtfStream
 						if (lsearchupp[4] < 'A' || lsearchupp[4] > 'Z')
 						{
 							{
-								int j1 = lsearch.Length;
-								int OldID1 = Convert.ToInt32(EkRtfBase.EkRtfBase.Copy(lsearch, 5, j1 - 4).Trim());
+								int OldID1 = Convert.ToInt32(EkRtfBase.EkRtfBase.Copy(lsearch, 5, lsearch.Length - 4).Trim());
 								int NewID1 = FontTable.Old2New(OldID1);
 								FOwner.PrintRTI(@"Замена \PNF было  " + lsearch);
 								lsearch = @"\pnf" + Convert.ToString(NewID1).Trim();
@@ -959,20 +951,19 @@ namespace EkRtfStream
 							}
 						}
 
-					for (int ii = 0; ii < OnlyForUsingStrsList.Count; ii++)
+					for (int ii = 0; ii < ColorKeyWords.Count; ii++)
 					{
-						int iil = OnlyForUsingStrsList[ii].Length;
-						if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, iil) == OnlyForUsingStrsList[ii])
+						int iil = ColorKeyWords[ii].Length;
+						if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, iil) == ColorKeyWords[ii])
 							if (lsearchupp[iil+1-1]<'A' ||lsearchupp[iil+1-1]>'Z')
 							{
-									int j1 = lsearch.Length;
-									int OldID1 = Convert.ToInt32(EkRtfBase.EkRtfBase.Copy(lsearch, iil+1, j1 - iil).Trim());
+									int OldID1 = Convert.ToInt32(EkRtfBase.EkRtfBase.Copy(lsearch, iil+1, lsearch.Length - iil).Trim());
 									int NewID1 = ColorTable.Old2New(OldID1);
-									FOwner.PrintRTI(@"Замена " + OnlyForUsingStrsList[ii] + @" было  " + lsearch);
-									lsearch = OnlyForUsingStrsList[ii].ToLower() + 
+									FOwner.PrintRTI(@"Замена " + ColorKeyWords[ii] + @" было  " + lsearch);
+									lsearch = ColorKeyWords[ii].ToLower() + 
 										Convert.ToString(NewID1).Trim();
 									lsearchupp = lsearch.ToUpper();
-									FOwner.PrintRTI(@"Замена " + OnlyForUsingStrsList[ii] + @" стало " + lsearch);
+									FOwner.PrintRTI(@"Замена " + ColorKeyWords[ii] + @" стало " + lsearch);
 								}
 					}
 
@@ -990,17 +981,17 @@ namespace EkRtfStream
 				throw new Exception("EKStream.ReadListTable - Can't process list table from input stream");
 			}
 			if (RTFListTableStream != null) RTFListTableStream.Dispose();
-			if (FListParser != null) FListParser.Dispose();
+			if (ListParser != null) ListParser.Dispose();
 			flpmeminput.Clear();
 			flpmeminput = null;
-			if (FOutputStrings != null)
+			if (PictStrings != null)
 			{
-				FOutputStrings.Clear();
-				FOutputStrings = null;
+				PictStrings.Clear();
+				PictStrings = null;
 			}
 			Buffer.Dispose();
-			OnlyForUsingStrsList.Clear();
-			OnlyForUsingStrsList = null;
+			ColorKeyWords.Clear();
+			ColorKeyWords = null;
 			FOwner.PrintRTI(@"Exit EKStream.ReadListTable");
 
 			return Result;
@@ -1069,19 +1060,19 @@ namespace EkRtfStream
 			int Count = 0;
 			bool Result = ReadGroup(ref Buffer, ref Count);
 			if ((Result == false) || (Count < 21)) return Result;
-			EkStream FListOverrideParser=null;
+			EkStream ListOverrideParser=null;
 			Stream RTFListOverrideTableStream=null;
 			string s="";
-			//выделить группу для работы в таблице строк и послать ее в FListOverrideParser
+			//выделить группу для работы в таблице строк и послать ее в ListOverrideParser
 			
 			for (int i = 0; i <= Count; i++)
 				s += Buffer[i];
 			RTFListOverrideTableStream = new MemoryStream(Encoding.ASCII.GetBytes(s));
 			RTFListOverrideTableStream.Seek(0, SeekOrigin.Begin);
-			FListOverrideParser = new EkStream(FOwner, RTFListOverrideTableStream);
-			//заполнить FListOverrideparser до конца
+			ListOverrideParser = new EkStream(FOwner, RTFListOverrideTableStream);
+			//заполнить ListOverrideParser до конца
 			List<string> flpmeminput = new List<string>();
-			if (FListOverrideParser.ProcessToStringList(ref flpmeminput))
+			if (ListOverrideParser.ProcessToStringList(ref flpmeminput))
 			{
 				int scobcounter = 0;
 				string lsearch = "";
@@ -1141,14 +1132,12 @@ namespace EkRtfStream
 					if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, 7) == @"\LISTID")
 						if (lsearchupp[7] < 'A' || lsearchupp[7] > 'Z')
 						{
-							int j1 = lsearch.Length;
-							ListID = EkRtfBase.EkRtfBase.Copy(lsearch, 8, j1 - 7).Trim();
+							ListID = EkRtfBase.EkRtfBase.Copy(lsearch, 8, lsearch.Length - 7).Trim();
 						}
 					if (EkRtfBase.EkRtfBase.Copy(lsearchupp, 1, 3) == @"\LS")
 						if (lsearchupp[3] < 'A' || lsearchupp[3] > 'Z')
 						{
-							int j1 = lsearch.Length;
-							LsID = EkRtfBase.EkRtfBase.Copy(lsearch, 4, j1 - 2).Trim();
+							LsID = EkRtfBase.EkRtfBase.Copy(lsearch, 4, lsearch.Length - 2).Trim();
 						}
 
 					if (WriteAll) CurrentListStr += lsearch;
@@ -1166,7 +1155,7 @@ namespace EkRtfStream
 					+ @"list override table from input stream");
 			}
 			if (RTFListOverrideTableStream != null) RTFListOverrideTableStream.Dispose();
-			if (FListOverrideParser != null) FListOverrideParser.Dispose();
+			if (ListOverrideParser != null) ListOverrideParser.Dispose();
 			flpmeminput.Clear();
 			flpmeminput = null;
 

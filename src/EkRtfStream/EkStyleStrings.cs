@@ -314,9 +314,7 @@ namespace EkRtfStream
                     FOwnerEKS.FOwner.PrintRTI("RTFStyleMode = 1 foundnumber = " + Convert.ToString(fn));
                     byte tp = 0;
                     string n1 = CutNumber(ref s, ref tp);
-                    EKStyleStr st;
-                    st.n = Convert.ToUInt32(n1);
-                    int n = (int)st.n;
+                    int n = (int)Convert.ToUInt32(n1);
                     if (n != (int)FStrings[fn].n)
                         AddRepl(n, (int)FStrings[fn].n);
                     FOwnerEKS.FOwner.PrintRTI("RTFStyleMode = 1 AddRepl " + Convert.ToString(n) + ", " + Convert.ToString(FStrings[fn].n));
