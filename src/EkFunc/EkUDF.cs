@@ -23,25 +23,17 @@ namespace EkFunc
 	public class EkUDF : Component
 	{
 		
-		// friend - (Friend-accessible)
 		internal EkUDFOnCalculate FOnCalculate;
-		// friend - (Friend-accessible)
 		internal EkUDFCollection FOwnerCollection;
-		// friend - (Friend-accessible)
 		internal string FName;
-		// friend - (Friend-accessible)
 		internal ushort FArgMinCount;
-		// friend - (Friend-accessible)
 		internal ushort FArgMaxCount;
-		// friend - (Friend-accessible)
 		internal EkUDFResultType FResultType;
 		
 		protected internal bool CheckName(string s)
 		{
 			{bool result = true;
-				int i = s.Length;
-
-				int n_ = i;
+				int n_ = s.Length;
 				for (int n = 0; n < n_; n++)
 				{
 					char c = s[n];
@@ -211,7 +203,6 @@ namespace EkFunc
 	public class EkUDFCollection : System.Collections.CollectionBase
 	{
 		
-		// friend - (Friend-accessible)
 		internal EkUDFList FEkUDFList;
 		
 		internal EkUDF GetEkUDF(int Index)
@@ -337,12 +328,9 @@ namespace EkFunc
 	{
 		private System.ComponentModel.Container Components = null;
 		
-		// friend - (Friend-accessible)
 		internal EkUDFCollection FFunctions;
-		// friend - (Friend-accessible)
 		internal EkFuncListForm.FunctionsForm FDesignerForm;
 		
-		// friend - (Friend-accessible)
 		protected internal bool Disposed_;
 		
 #region " Windows Form Designer generated code "
@@ -425,7 +413,6 @@ namespace EkFunc
 		}
 		// constructor
 		
-		// friend - (Friend-accessible)
 		protected internal int GetCount()
 		{
 			return Functions.Count;
@@ -464,7 +451,6 @@ namespace EkFunc
 	public class EkUDFListDesigner : ComponentDesigner
 	{
 		
-		// friend - (Friend-accessible)
 		internal DesignerVerbCollection actions;
 		
 		public IComponentChangeService changeService;
@@ -612,7 +598,7 @@ namespace EkFunc
 			}
 				
             for (int n = 0; n < l.Count; n++)
-                host.DestroyComponent((IComponent) l[n]);
+                host.DestroyComponent(l[n]);
 		}
 	}
 }
