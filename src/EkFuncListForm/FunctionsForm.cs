@@ -12,9 +12,7 @@ namespace EkFuncListForm
 	public partial class FunctionsForm : Form
 	{
 		
-		// friend - (Friend-accessible)
 		internal Component FParentComponent;
-		// friend - (Friend-accessible)
 		internal EkUDFListDesigner FOwnerDesigner;
 		
 		public FunctionsForm()

@@ -79,7 +79,6 @@ namespace EkRtfStream
         internal int FReplCount;
         internal bool FReplSorted;
 
-        // friend - (Friend-accessible)
         protected internal bool Disposed_;
 
         public EKReplTable()
@@ -118,7 +117,6 @@ namespace EkRtfStream
             
         }
 
-        // friend - (Friend-accessible)
         protected internal void SortReplTable()
         {
             {
@@ -127,7 +125,6 @@ namespace EkRtfStream
             }
         }
 
-        // friend - (Friend-accessible)
         protected internal void AddRepl(int vrepl, int vnew)
         {
             {
@@ -139,7 +136,6 @@ namespace EkRtfStream
             }
         }
 
-        // friend - (Friend-accessible)
         protected internal int Old2New(int n)
         {
             {
@@ -172,7 +168,6 @@ namespace EkRtfStream
             }
         }
 
-        // friend - (Friend-accessible)
         protected internal bool Exists(int n)
         {
             {
