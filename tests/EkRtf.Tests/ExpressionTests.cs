@@ -9,7 +9,7 @@ using static EkRtf.Tests.TestReport;
 
 namespace EkRtf.Tests
 {
-    // Jobs 7, 9 and 11: expressions and built-in functions, format functions, user functions
+    // Expressions and built-in functions, format functions, user functions
     public class ExpressionTests
     {
         static EkRtfReport.EkRtf Report()

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EkRtf.Tests
 {
-	// FIMG (job 10): pictures go through gdi32/gdiplus metafile calls, on Mono stubs/gdi/ekgdi.c
+	// FIMG: pictures go through gdi32/gdiplus metafile calls, on Mono stubs/gdi/ekgdi.c
 	public class PictureTests : IDisposable
 	{
 		const int W = 6, H = 4;

@@ -8,7 +8,7 @@ using static EkRtf.Tests.TestReport;
 
 namespace EkRtf.Tests
 {
-    // Jobs 1, 2, 3 and 8: a report to a file, to a stream and opened; fields, variables and constants
+    // A report to a file, to a stream and opened; fields, variables and constants
     public class ReportTests
     {
         static EkRtfReport.EkRtf WithData()

@@ -8,7 +8,7 @@ using static EkRtf.Tests.TestReport;
 
 namespace EkRtf.Tests
 {
-    // Jobs 5 and 6: scans and conditions
+    // Scans and conditions
     public class ScanTests
     {
         static DataTable Rows(string name, params object[] values)
